@@ -1,0 +1,46 @@
+namespace TelmeLin.Proxy.Extension
+{
+    using System.Net;
+
+    using PacketDotNet;
+    using SharpPcap;
+
+    public class TcpIpConnection
+    {
+        public IPAddress SourceIp { get; private set; }
+
+        public ushort SourcePort { get; private set; }
+
+        public IPAddress DestinationIp { get; private set; }
+
+        public ushort DestinationPort { get; private set; }
+
+        public PcapDevice Device { get; private set; }
+
+        public TcpIpConnection(IpPacket packet, PcapDevice device)
+        {
+            SourceIp = packet.SourceAddress;
+            DestinationIp = packet.DestinationAddress;
+            TcpPacket payload = (TcpPacket)packet.PayloadPacket;
+            SourcePort = payload.SourcePort;
+            DestinationPort = payload.DestinationPort;
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (!(obj is TcpIpConnection))
+            {
+                return false;
+            }
+
+            var con = (TcpIpConnection)obj;
+            bool retVal = (con.SourceIp.Equals(SourceIp) && con.SourcePort == SourcePort && con.DestinationIp.Equals(DestinationIp) && con.DestinationPort == DestinationPort) || (con.SourceIp.Equals(DestinationIp) && con.SourcePort == DestinationPort && con.DestinationIp.Equals(SourceIp) && con.DestinationPort == SourcePort);
+            return retVal;
+        }
+
+        public override int GetHashCode()
+        {
+            return (SourceIp.GetHashCode() ^ SourcePort.GetHashCode()).GetHashCode() ^ (DestinationIp.GetHashCode() ^ DestinationPort.GetHashCode()).GetHashCode();
+        }
+    }
+}

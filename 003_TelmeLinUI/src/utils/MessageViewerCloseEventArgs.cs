@@ -1,0 +1,9 @@
+using System;
+
+namespace TelmeLin.UI.utils
+{
+    public class MessageViewerCloseEventArgs : EventArgs
+    {
+        public string RunOnExit { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace TelmeLin.UI.utils
+{
+    public class UpdateCompleteEventArgs : EventArgs
+    {
+        public bool IsSuccessfull { get; set; }
+    }
+}
