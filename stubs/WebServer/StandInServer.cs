@@ -46,11 +46,16 @@ namespace WebServer
         }
 
         /// <summary>
-        /// The catalog beside the assembly ("catalog" folder copied on build).
+        /// The catalog copied on build beside the assembly (its original place, not a shadow
+        /// copy), else beside the application.
         /// </summary>
         public static string DefaultCatalogFolder
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "catalog"); }
+            get
+            {
+                string beside = Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandInServer).Assembly.CodeBase).LocalPath), "catalog");
+                return Directory.Exists(beside) ? beside : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog");
+            }
         }
 
         public string CatalogFolder { get; private set; }
