@@ -224,12 +224,17 @@ namespace VD.Core.Tests
         {
             LogManager log = LogManager.Instance;
             int start = log.Count;
-            log.Add(new LogItem { Type = LogItemType.Info, Description = "started", Occured = DateTime.Now });
-            // From another thread the entry is posted to the creating context, so wait for it.
-            Thread worker = new Thread(() => log.Add(new LogItem { Type = LogItemType.WARNING, Description = "slow", Occured = DateTime.Now }));
-            worker.Start();
-            Assert.True(SpinWait.SpinUntil(() => log.Count == start + 2, 5000));
-            log.Add(new LogItem { Type = LogItemType.Error, Description = "failed", Occured = DateTime.Now, Exception = new TelmeLinException("disk full") });
+            // Entries from a thread other than the creating one are posted to its context, so
+            // each add is awaited; the second comes from a worker thread.
+            Action<Action> addAndWait = add =>
+            {
+                int count = log.Count;
+                add();
+                Assert.True(SpinWait.SpinUntil(() => log.Count == count + 1, 5000));
+            };
+            addAndWait(() => log.Add(new LogItem { Type = LogItemType.Info, Description = "started", Occured = DateTime.Now }));
+            addAndWait(() => new Thread(() => log.Add(new LogItem { Type = LogItemType.WARNING, Description = "slow", Occured = DateTime.Now })).Start());
+            addAndWait(() => log.Add(new LogItem { Type = LogItemType.Error, Description = "failed", Occured = DateTime.Now, Exception = new TelmeLinException("disk full") }));
             Assert.Equal(start + 3, log.Count);
             Assert.Equal(new[] { "started", "slow", "failed" }, Enumerable.Range(start, 3).Select(i => log[i].Description));
             Assert.Contains("[Warning] slow", log[start + 1].ToString());

@@ -17,6 +17,7 @@ namespace VD.Core.ErrorManagement
         private static readonly object instanceLock = new object();
         private static LogManager instance;
         private readonly SynchronizationContext context;
+        private readonly Thread contextThread = Thread.CurrentThread;
         private readonly object itemsLock = new object();
 
         private LogManager()
@@ -52,7 +53,7 @@ namespace VD.Core.ErrorManagement
                 throw new ArgumentNullException("item");
             }
             logger.Log(ToLevel(item.Type), item.Exception, "{0}", item.ToString());
-            if (context != null && SynchronizationContext.Current != context)
+            if (context != null && Thread.CurrentThread != contextThread)
             {
                 context.Post(state => InsertLocked(Count, item), null);
             }

@@ -35,6 +35,7 @@ namespace VD.Core.Settings
 
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         private readonly SynchronizationContext context;
+        private readonly Thread contextThread = Thread.CurrentThread;
         private readonly Dictionary<string, IIntegrationOption> integrationOptions = new Dictionary<string, IIntegrationOption>();
         private List<IntegrationOptionEntry> pendingIntegrationOptions = new List<IntegrationOptionEntry>();
         private SerializableList<string> favoriteConversionProfiles = new SerializableList<string>();
@@ -528,7 +529,7 @@ namespace VD.Core.Settings
         /// </summary>
         private void Raise(Action raise)
         {
-            if (context != null && SynchronizationContext.Current != context)
+            if (context != null && Thread.CurrentThread != contextThread)
             {
                 context.Post(state => raise(), null);
             }
