@@ -157,7 +157,7 @@ namespace VD.Core.Tasks
             lock (sync)
             {
                 file = GetUniqueFileName(Path.Combine(folder, title.FormatFileName() + extension),
-                    name => Tasks.Any(t => string.Equals(t.SpecifiedTargetFile, name, StringComparison.OrdinalIgnoreCase)));
+                    name => File.Exists(name + ".part") || Tasks.Any(t => string.Equals(t.SpecifiedTargetFile, name, StringComparison.OrdinalIgnoreCase)));
                 return AddDownloadTask(url, file, 2, conversionProfile, isAutomaticTask);
             }
         }
@@ -254,7 +254,7 @@ namespace VD.Core.Tasks
             string name = Path.GetFileNameWithoutExtension(path);
             string extension = Path.GetExtension(path);
             string candidate = path;
-            for (int i = 0; File.Exists(candidate) || File.Exists(candidate + ".part") || (taken != null && taken(candidate)); i++)
+            for (int i = 0; File.Exists(candidate) || (taken != null && taken(candidate)); i++)
                 candidate = Path.Combine(folder, string.Format("{0}({1}){2}", name, i, extension));
             return candidate;
         }
