@@ -42,6 +42,7 @@ namespace VD.Core.Tasks
         private readonly object sync = new object();
         private readonly object saveLock = new object();
         private readonly SynchronizationContext context;
+        private readonly Thread contextThread = Thread.CurrentThread;
         private readonly string tasksFile;
         private bool isActive;
         private bool persisCompletedTasks;
@@ -153,13 +154,10 @@ namespace VD.Core.Tasks
             if (string.IsNullOrEmpty(folder))
                 folder = conversionProfile != null && !string.IsNullOrEmpty(conversionProfile.FileLocation) && Directory.Exists(conversionProfile.FileLocation)
                     ? conversionProfile.FileLocation : ApplicationSettings.Instance.DefaultDirectory;
-            string file;
-            lock (sync)
-            {
-                file = GetUniqueFileName(Path.Combine(folder, title.FormatFileName() + extension),
-                    name => File.Exists(name + ".part") || Tasks.Any(t => string.Equals(t.SpecifiedTargetFile, name, StringComparison.OrdinalIgnoreCase)));
-                return AddDownloadTask(url, file, 2, conversionProfile, isAutomaticTask);
-            }
+            Task[] queued = Snapshot();
+            string file = GetUniqueFileName(Path.Combine(folder, title.FormatFileName() + extension),
+                name => File.Exists(name + ".part") || queued.Any(t => string.Equals(t.SpecifiedTargetFile, name, StringComparison.OrdinalIgnoreCase)));
+            return AddDownloadTask(url, file, 2, conversionProfile, isAutomaticTask);
         }
 
         /// <summary>Queues the conversion of sourceFile into outputFile (null: the conversion names it) with profile.</summary>
@@ -188,12 +186,15 @@ namespace VD.Core.Tasks
             if (task == null) return;
             if (!task.Stop(TaskStatus.Canceled) && task.Status != TaskStatus.Done)
                 task.Cancel();
-            lock (sync)
+            OnContext(() =>
             {
-                task.StatusChanged -= Task_StatusChanged;
-                Tasks.Remove(task);
-                Renumber();
-            }
+                lock (sync)
+                {
+                    task.StatusChanged -= Task_StatusChanged;
+                    Tasks.Remove(task);
+                    Renumber();
+                }
+            });
             Wake();
         }
 
@@ -270,13 +271,16 @@ namespace VD.Core.Tasks
         /// <summary>Adds a task at the end of the queue.</summary>
         protected void Add(Task task)
         {
-            lock (sync)
+            OnContext(() =>
             {
-                task.PriorityIndex = Tasks.Count + 1;
-                task.Status = TaskStatus.Waiting;
-                task.StatusChanged += Task_StatusChanged;
-                Tasks.Add(task);
-            }
+                lock (sync)
+                {
+                    task.PriorityIndex = Tasks.Count + 1;
+                    task.Status = TaskStatus.Waiting;
+                    task.StatusChanged += Task_StatusChanged;
+                    Tasks.Add(task);
+                }
+            });
             Wake();
         }
 
@@ -334,11 +338,23 @@ namespace VD.Core.Tasks
             });
         }
 
-        /// <summary>Runs action on the creating context, or at once when there is none.</summary>
+        /// <summary>Raises an event: posted to the creating context from other threads, else at once.</summary>
         private void Post(Action action)
         {
-            if (context != null)
+            if (context != null && Thread.CurrentThread != contextThread)
                 context.Post(state => action(), null);
+            else
+                action();
+        }
+
+        /// <summary>
+        /// Changes the list on the creating context (a bound view accepts changes from its own
+        /// thread only), waiting for it; at once on that thread or when there is none.
+        /// </summary>
+        private void OnContext(Action action)
+        {
+            if (context != null && Thread.CurrentThread != contextThread)
+                context.Send(state => action(), null);
             else
                 action();
         }
