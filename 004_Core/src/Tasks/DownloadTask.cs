@@ -221,7 +221,9 @@ namespace VD.Core.Tasks
             }
             if (response == null)
                 response = Open(fileUrl, segment.Position, segment.End);
+            // A stop closes the connection, so that a read waiting for data ends at once.
             using (response)
+            using (Cancellation.Register(response.Close))
             using (Stream input = response.GetResponseStream())
             using (FileStream output = new FileStream(PartFile, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
             {
