@@ -15,25 +15,44 @@ namespace DVD.Tests
     /// <summary>
     /// The burner's jobs, as BurnerPanel calls the core, on tiny videos made with ffmpeg and the stand-in recorder.
     /// </summary>
-    public class BurnerTests
+    public class BurnerTests : IClassFixture<BurnerTests.Setup>
     {
         private static readonly string folder = Path.Combine(Path.GetTempPath(), "TelmeLinDvdTests-" + Guid.NewGuid().ToString("N"));
         private static readonly string oneSecond = Path.Combine(folder, "one.mp4");
         private static readonly string twoSeconds = Path.Combine(folder, "two.avi");
 
-        static BurnerTests()
+        /// <summary>
+        /// Points the data folder and the stand-in recorder at a temporary folder holding two drives and the
+        /// test videos; removes it after the tests.
+        /// </summary>
+        public class Setup : IDisposable
         {
-            Directory.CreateDirectory(folder);
-            Environment.SetEnvironmentVariable("TELMELIN_DATA_DIR", Path.Combine(folder, "data"));
-            Environment.SetEnvironmentVariable("TELMELIN_RECORDER", typeof(Recorder.Program).Assembly.Location);
-            Environment.SetEnvironmentVariable("TELMELIN_RECORDER_CONFIG", Path.Combine(folder, "recorder.xml"));
-            File.WriteAllText(Path.Combine(folder, "recorder.xml"),
-                "<RecorderConfig>" +
-                "<Drive Id='REC0' Letter='E' Description='Writer one' Free='4700372992' Used='0' Compatible='true' Sessions='0' Tracks='0' Folder='discs0' />" +
-                "<Drive Id='REC1' Letter='F' Description='Writer two' Free='0' Used='4700000000' Compatible='false' Sessions='1' Tracks='2' Folder='discs1' />" +
-                "</RecorderConfig>");
-            Run("ffmpeg", "-v error -f lavfi -i testsrc=d=1:s=160x120:r=25 -f lavfi -i sine=d=1 -shortest " + oneSecond);
-            Run("ffmpeg", "-v error -f lavfi -i testsrc=d=2:s=160x120:r=25 " + twoSeconds);
+            public Setup()
+            {
+                Directory.CreateDirectory(folder);
+                Environment.SetEnvironmentVariable("TELMELIN_DATA_DIR", Path.Combine(folder, "data"));
+                Environment.SetEnvironmentVariable("TELMELIN_RECORDER", typeof(Recorder.Program).Assembly.Location);
+                Environment.SetEnvironmentVariable("TELMELIN_RECORDER_CONFIG", Path.Combine(folder, "recorder.xml"));
+                File.WriteAllText(Path.Combine(folder, "recorder.xml"),
+                    "<RecorderConfig>" +
+                    "<Drive Id='REC0' Letter='E' Description='Writer one' Free='4700372992' Used='0' Compatible='true' Sessions='0' Tracks='0' Folder='discs0' />" +
+                    "<Drive Id='REC1' Letter='F' Description='Writer two' Free='0' Used='4700000000' Compatible='false' Sessions='1' Tracks='2' Folder='discs1' />" +
+                    "</RecorderConfig>");
+                Run("ffmpeg", "-v error -f lavfi -i testsrc=d=1:s=160x120:r=25 -f lavfi -i sine=d=1 -shortest " + oneSecond);
+                Run("ffmpeg", "-v error -f lavfi -i testsrc=d=2:s=160x120:r=25 " + twoSeconds);
+            }
+
+            public void Dispose()
+            {
+                try
+                {
+                    Directory.Delete(folder, true);
+                }
+                catch (IOException)
+                {
+                    // The task list may still be saving into the data folder.
+                }
+            }
         }
 
         [Fact]
