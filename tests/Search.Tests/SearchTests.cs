@@ -101,6 +101,10 @@ namespace Search.Tests
             Assert.EndsWith("/users/alice/uploads", uploads.Feeds.Single().Url);
             VideoSearchResult favorites = VideoSearchManager.SearchVideos(SearchType.Favorites, "", 0, 40, allSites);
             Assert.Equal(new[] { "ytCook02", "ytGuit02", "ytOcea01" }, favorites.Results.Select(m => m.LinkUrl.Split('=').Last()));
+
+            ApplicationSettings.Instance.Save();
+            Forget(typeof(ApplicationSettings));
+            Assert.True(((IAccountIntegrationOption)ApplicationSettings.Instance.IntegrationOptions[YouTubeAccount.OptionKey]).IsLoggedIn);
         }
 
         [Fact]
@@ -120,7 +124,7 @@ namespace Search.Tests
             Assert.Equal(2, FeedsManager.Instance.AddFeeds(feeds, "guitar", true).Count);
             Assert.Empty(FeedsManager.Instance.AddFeeds(feeds, "guitar", true));
 
-            typeof(FeedsManager).GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            Forget(typeof(FeedsManager));
             FeedDescription saved = FeedsManager.Instance.FeedDescriptions.Single(fd => fd.Location.URL == result.Feeds[1].Url);
             Assert.Equal("guitar (Dailymotion)", saved.Name);
             Assert.True(saved.AutoDownload);
@@ -154,6 +158,14 @@ namespace Search.Tests
             string wall = ProtocolProviderFactory.GetProvider("http://graph.facebook.com/").GetData(
                 new ResourceLocation("http://graph.facebook.com/me/feed?access_token=" + account.ItegrationSettings.AuthToken));
             Assert.Contains("\"link\":\"http://www.youtube.com/watch?v=ytBike01\",\"name\":\"Mountain ride\",\"message\":\"I downloaded \\\"this\\\"\"", wall);
+        }
+
+        /// <summary>
+        /// Drops a singleton, so that the next Instance loads from its file as a new process would.
+        /// </summary>
+        private static void Forget(Type singleton)
+        {
+            singleton.GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
         }
 
         /// <summary>
