@@ -67,6 +67,7 @@ namespace Conversion.Tests
         public void Dispose()
         {
             manager.Close();
+            Directory.Delete(folder, true);
         }
 
         /// <summary>A one-second 64x48 video with a tone; ffmpeg picks the codecs by the extension.</summary>

@@ -51,7 +51,7 @@ namespace VD.Core.Tasks
             string output = TaskManager.GetUniqueFileName(WithProfileExtension(SpecifiedTargetFile, OutputProfile));
             FfmpegConverter converter = new FfmpegConverter(null);
             using (Cancellation.Register(converter.Cancel))
-                converter.Join(parts, output, OutputProfile, i => { Progress = 50 + 50.0 * (i + 1) / (parts.Count + 1); return false; });
+                converter.Join(parts, output, OutputProfile, i => Progress = 50 + 50.0 * (i + 1) / (parts.Count + 1));
             ShowOutput(output, OutputProfile);
             ResultFile = output;
         }
