@@ -74,14 +74,14 @@ namespace ExtensionInstaller
             {
                 // In silent mode, uninstall runs before install, so giving both switches removes
                 // the add-ons and then installs the chosen ones. The form then closes without any
-                // user input.
+                // user input, once Load has returned (under Mono a minimized form closed inside Load crashes).
                 if (isUninstall)
                     this.UninstallExtensions();
 
                 if (isInstallExtension)
                     InstallExtensions();
 
-                this.Close();
+                this.BeginInvoke(new MethodInvoker(this.Close));
             }
             else
             {
