@@ -496,7 +496,8 @@ namespace ExtensionInstaller
         }
 
         /// <summary>
-        /// The bar keeps its current Value, so it shows how far the failed step got.
+        /// The bar keeps its current Value, so it shows how far the failed step got. A missing file
+        /// or folder is named after the message.
         /// </summary>
         private void ReportAProblem(Exception ex)
         {
@@ -504,7 +505,7 @@ namespace ExtensionInstaller
                 return;
 
             lblProgressDetails.ForeColor = Color.Red;
-            lblProgressDetails.Text = ex.Message;
+            lblProgressDetails.Text = ex is FileNotFoundException missed ? ex.Message + ": " + Path.GetFileName(missed.FileName) : ex.Message;
             pbProgress.ForeColor = Color.Red;
             pbProgress.MarqueeAnimationSpeed = 0;
         }
