@@ -17,7 +17,7 @@ namespace ExtensionInstaller.Tests
     /// registry, the stand-in GAC folder and the stand-ins' records. Jobs that need clicks drive
     /// frmMain in this process.
     /// </summary>
-    public class InstallerTests
+    public class InstallerTests : IDisposable
     {
         const string ChromeKey = @"Software\Google\Chrome\Extensions\eoccbpoodnckjdnackiffhjfkogfhnhh";
         const string FireFoxKey = @"Software\Mozilla\Firefox\Extensions";
@@ -36,13 +36,20 @@ namespace ExtensionInstaller.Tests
             return folder;
         }
 
+        string folder = NewFolder();
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
         /// <summary>
         /// Lays out a payload folder (run-installer.sh with no switch does only that when silent),
         /// then lets the caller change it.
         /// </summary>
-        static string Prepare()
+        string Prepare()
         {
-            var dir = Path.Combine(NewFolder(), "run");
+            var dir = Path.Combine(folder, "run");
             Run(dir, 0, "/silent");
             return dir;
         }
