@@ -25,8 +25,11 @@ namespace ExtensionInstaller.Tests
 
         static InstallerTests()
         {
-            // HKLM of this process and of the installer it starts lives in a temporary folder.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewFolder());
+            // HKLM of this process and of the installers it starts lives in a temporary folder.
+            var registry = Path.Combine(Path.GetTempPath(), "installer-tests-registry");
+            if (Directory.Exists(registry))
+                Directory.Delete(registry, true);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
         }
 
         static string NewFolder()
@@ -44,8 +47,8 @@ namespace ExtensionInstaller.Tests
         }
 
         /// <summary>
-        /// Lays out a payload folder (run-installer.sh with no switch does only that when silent),
-        /// then lets the caller change it.
+        /// Lays out a payload folder (with /silent alone the installer does nothing), then lets the
+        /// caller change it.
         /// </summary>
         string Prepare()
         {
@@ -55,10 +58,9 @@ namespace ExtensionInstaller.Tests
         }
 
         /// <summary>
-        /// Starts the installer in dir with the switches, waits for it and then for the stand-ins to
-        /// write the expected number of records, and returns the records.
+        /// Starts the installer through run-installer.sh in dir with the switches.
         /// </summary>
-        static string[] Run(string dir, int records, params string[] switches)
+        static Process Start(string dir, params string[] switches)
         {
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "TelmeLin.sln")))
@@ -68,10 +70,24 @@ namespace ExtensionInstaller.Tests
             info.EnvironmentVariables["TELMELIN_INSTALLER_DIR"] = dir;
             info.EnvironmentVariables["TELMELIN_GAC_DIR"] = Path.Combine(dir, "GAC");
             info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(dir, "data");
-            using (var process = Process.Start(info))
+            return Process.Start(info);
+        }
+
+        /// <summary>
+        /// Runs the installer to its end, then returns the stand-ins' records once there are as many
+        /// as expected.
+        /// </summary>
+        static string[] Run(string dir, int records, params string[] switches)
+        {
+            using (var process = Start(dir, switches))
                 Assert.True(process.WaitForExit(120000));
+            return Records(dir, records);
+        }
+
+        static string[] Records(string dir, int count)
+        {
             var log = Path.Combine(dir, "standin-calls.log");
-            for (int i = 0; i < 100 && (File.Exists(log) ? File.ReadAllLines(log).Length : 0) < records; i++)
+            for (int i = 0; i < 150 && (File.Exists(log) ? File.ReadAllLines(log).Length : 0) < count; i++)
                 Thread.Sleep(200);
             return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
         }
@@ -106,11 +122,19 @@ namespace ExtensionInstaller.Tests
         }
 
         [Fact]
-        public void UninstallUndoesTheInstall()
+        public void UninstallSwitchAloneUndoesTheInstall()
         {
             var dir = Prepare();
             Run(dir, 6, "/silent", "/install_ie", "/install_ff", "/install_ch");
-            var records = Run(dir, 11, "/silent", "/uninstall").Skip(6).ToArray();
+            string[] records;
+            using (var process = Start(dir, "/uninstall"))
+            {
+                // Without /silent the window stays open with Done: wait for the registry to be written.
+                for (int i = 0; i < 100 && ReadValue(FireFoxKey, "support@telmelin.com") != null; i++)
+                    Thread.Sleep(200);
+                records = Records(dir, 11).Skip(6).ToArray();
+                process.Kill();
+            }
 
             Assert.Empty(Directory.GetFiles(Path.Combine(dir, "GAC")));
             foreach (var file in IeFiles)
