@@ -74,14 +74,14 @@ namespace ExtensionInstaller
             {
                 // In silent mode, uninstall runs before install, so giving both switches removes
                 // the add-ons and then installs the chosen ones. The form then closes without any
-                // user input.
+                // user input, once Load has returned (under Mono a minimized form closed inside Load crashes).
                 if (isUninstall)
                     this.UninstallExtensions();
 
                 if (isInstallExtension)
                     InstallExtensions();
 
-                this.Close();
+                this.BeginInvoke(new MethodInvoker(this.Close));
             }
             else
             {
@@ -496,7 +496,8 @@ namespace ExtensionInstaller
         }
 
         /// <summary>
-        /// The bar keeps its current Value, so it shows how far the failed step got.
+        /// The bar keeps its current Value, so it shows how far the failed step got. A missing file
+        /// or folder is named after the message.
         /// </summary>
         private void ReportAProblem(Exception ex)
         {
@@ -504,7 +505,7 @@ namespace ExtensionInstaller
                 return;
 
             lblProgressDetails.ForeColor = Color.Red;
-            lblProgressDetails.Text = ex.Message;
+            lblProgressDetails.Text = ex is FileNotFoundException missed ? ex.Message + ": " + Path.GetFileName(missed.FileName) : ex.Message;
             pbProgress.ForeColor = Color.Red;
             pbProgress.MarqueeAnimationSpeed = 0;
         }
