@@ -441,7 +441,7 @@ namespace TelmeLin.UI
                 else
                 {
                     MessageBox.Show(LocExtension.GetString("CantBePlayer"),
-                    LocExtension.GetString("ApplcationName"),
+                    LocExtension.GetString("ApplicationName"),
                     MessageBoxButton.OK,
                     MessageBoxImage.Asterisk);
                 }
@@ -540,7 +540,7 @@ namespace TelmeLin.UI
             else
             {
                 MessageBox.Show(LocExtension.GetString("CantBePlayer"),
-                LocExtension.GetString("ApplcationName"),
+                LocExtension.GetString("ApplicationName"),
                 MessageBoxButton.OK,
                 MessageBoxImage.Asterisk);
             }

@@ -11,18 +11,8 @@ using VD.Core.Common;
 
 namespace TelmeLin.UI
 {
-	public class ReportABug : Window, System.Windows.Markup.IComponentConnector
+	public partial class ReportABug : Window
 	{
-		internal TextBox txtShortDescription;
-		internal TextBox txtEmail;
-		internal TextBox txtSteps;
-		internal Button btnSend;
-		internal Button btnCancel;
-		internal ComboBox cboTypeOfProblem;
-
-        internal CheckBox chkActivityLog;
-		private bool _contentLoaded;
-
 		private static Logger logger;
 		static ReportABug()
 		{
@@ -160,62 +150,6 @@ namespace TelmeLin.UI
 			{
 				throw new Exception(WPFLocalization.LocExtension.GetString("InvalidEmailFormat"));
 			}
-		}
-
-		[DebuggerNonUserCode, GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent()
-		{
-			if (this._contentLoaded)
-			{
-				return;
-			}
-			this._contentLoaded = true;
-			Uri resourceLocator = new Uri("/TelmeLinUI;component/reportabug.xaml", UriKind.Relative);
-			System.Windows.Application.LoadComponent(this, resourceLocator);
-		}
-
-		[DebuggerNonUserCode, GeneratedCode("PresentationBuildTasks", "4.0.0.0"), EditorBrowsable(EditorBrowsableState.Never)]
-		void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-		{
-			int num = connectionId;
-			if (num <= 4)
-			{
-				if (num == 1)
-				{
-					this.txtShortDescription = (TextBox)target;
-					return;
-				}
-				switch (num)
-				{
-				case 2:
-					this.txtEmail = (TextBox)target;
-					return;
-				case 3:
-					this.txtSteps = (TextBox)target;
-					return;
-				case 4:
-					this.btnSend = (Button)target;
-					this.btnSend.Click += this.btnSend_Click;
-					return;
-				}
-			}
-			else
-			{
-				switch (num)
-				{
-				case 5:
-					this.btnCancel = (Button)target;
-					this.btnCancel.Click += this.btnCancel_Click;
-					return;
-				case 6:
-					this.cboTypeOfProblem = (ComboBox)target;
-					return;
-                case 7:
-                    this.chkActivityLog = (CheckBox)target;
-                    return;
-                }
-			}
-			this._contentLoaded = true;
 		}
 	}
 }

@@ -62,6 +62,10 @@ namespace TelmeLin.UI
             InitWarningMessage();
 
             itemsExplorer.SetSortOrder("Published", ListSortDirection.Descending);
+            itemsExplorer.Download += new EventHandler<DownloadEventArgs>(OnDownload);
+            itemsExplorer.Play += new EventHandler<UrlEventArgs>(itemsExplorer_Play);
+            itemsExplorer.Browse += new EventHandler<UrlEventArgs>(itemsExplorer_Browse);
+            itemsExplorer.AskMore += new EventHandler<EventArgs>(itemsExplorer_AskMore);
 
         }
 

@@ -52,6 +52,14 @@ namespace TelmeLin.UI
 			this.itemsExplorer.BatchDownload += new EventHandler<BatchDownloadEventArgs>(itemsExplorer_BatchDownload);
 			this.playlistExplorer.GoBack += new EventHandler<EventArgs>(itemsExplorer_GoBack);
 			this.playlistExplorer.BatchDownload += new EventHandler<BatchDownloadEventArgs>(this.itemsExplorer_BatchDownload);
+			foreach (VideoItemsExplorer explorer in new[] { this.itemsExplorer, this.playlistExplorer })
+			{
+				explorer.Download += new EventHandler<DownloadEventArgs>(OnDownload);
+				explorer.Play += new EventHandler<UrlEventArgs>(itemsExplorer_Play);
+				explorer.Browse += new EventHandler<UrlEventArgs>(itemsExplorer_Browse);
+				explorer.AskMore += new EventHandler<EventArgs>(itemsExplorer_AskMore);
+				explorer.ExpandGroup += new EventHandler<VideoItemGoupEventArgs>(itemsExplorer_ExpandGroup);
+			}
 		}
 
 		string _searchName;
@@ -576,7 +584,7 @@ namespace TelmeLin.UI
 		{
 			if(this.itemsExplorer !=null)
 			{
-				this.itemsExplorer.DisplayMode=this.rbThumbnailsMode.IsChecked == true ? VideoItemsExplorer.ExplorerMode.Thumbnails : VideoItemsExplorer.ExplorerMode.Grid;
+				this.itemsExplorer.DisplayMode=this.rbThumbnailsMode.IsChecked == true ? VideoItemsExplorer.ExplorerMode.Thumbnail : VideoItemsExplorer.ExplorerMode.Grid;
 			}
 
 		}
