@@ -4,6 +4,7 @@ namespace TelmeLin.Proxy.Extension
 
     using PacketDotNet;
     using SharpPcap;
+    using SharpPcap.LibPcap;
 
     public class TcpIpConnection
     {
@@ -17,7 +18,7 @@ namespace TelmeLin.Proxy.Extension
 
         public PcapDevice Device { get; private set; }
 
-        public TcpIpConnection(IpPacket packet, PcapDevice device)
+        public TcpIpConnection(IPPacket packet, PcapDevice device)
         {
             SourceIp = packet.SourceAddress;
             DestinationIp = packet.DestinationAddress;

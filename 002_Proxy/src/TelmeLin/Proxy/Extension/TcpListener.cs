@@ -11,6 +11,7 @@ namespace TelmeLin.Proxy.Extension
     using global::Proxy;
     using global::Proxy.Extension;
     using SharpPcap;
+    using SharpPcap.LibPcap;
 
     #endregion
 
@@ -28,7 +29,7 @@ namespace TelmeLin.Proxy.Extension
         /// <summary>
         /// The devices.
         /// </summary>
-        private LivePcapDeviceList devices;
+        private LibPcapLiveDeviceList devices;
 
         /// <summary>
         /// The cache manager.
@@ -67,7 +68,7 @@ namespace TelmeLin.Proxy.Extension
                 return;
             }
 
-            this.devices = LivePcapDeviceList.New();
+            this.devices = LibPcapLiveDeviceList.New();
             foreach (PcapDevice device in this.devices)
             {
                 try
@@ -147,13 +148,13 @@ namespace TelmeLin.Proxy.Extension
         /// <param name="packet">
         /// The packet.
         /// </param>
-        private void device_OnPacketArrival(object sender, CaptureEventArgs packet)
+        private void device_OnPacketArrival(object sender, PacketCapture packet)
         {
             logger.Trace("device_OnPacketArrival");
 
             try
             {
-                var parsedData = (EthernetPacket)Packet.ParsePacket(packet.Packet);
+                var parsedData = (EthernetPacket)packet.GetPacket().GetPacket();
 
                 if (parsedData.PayloadPacket is IPv4Packet)
                 {
@@ -164,7 +165,7 @@ namespace TelmeLin.Proxy.Extension
                         var tcpPacket = (TcpPacket)ipPacket.PayloadPacket;
                         if (tcpPacket.DestinationPort == 80 || tcpPacket.DestinationPort == 8080 || tcpPacket.SourcePort == 80 || tcpPacket.SourcePort == 8080)
                         {
-                            this.TCPIPPacketReceived(ipPacket, packet.Device);
+                            this.TCPIPPacketReceived(ipPacket, (PcapDevice)packet.Device);
                         }
                     }
                 }
@@ -212,7 +213,7 @@ namespace TelmeLin.Proxy.Extension
                 bool reassemblingException = false;
                 try
                 {
-                    tcpRecon.ReassemblePacket(ipPacket, tcpPacket.Fin && !isLocalDestination);
+                    tcpRecon.ReassemblePacket(ipPacket, tcpPacket.Finished && !isLocalDestination);
                 }
                 catch (Exception ex)
                 {
@@ -220,7 +221,7 @@ namespace TelmeLin.Proxy.Extension
                     reassemblingException = true;
                 }
 
-                if ((tcpPacket.Fin && !isLocalDestination) || reassemblingException)
+                if ((tcpPacket.Finished && !isLocalDestination) || reassemblingException)
                 {
                     tcpRecon.Close(false);
                     if (CONNECTIONS.ContainsKey(conn))

@@ -285,7 +285,7 @@ namespace TelmeLin.Proxy.Extension
                 }
             }
 
-            this.ReassembleTcp(tcpPacket.SequenceNumber, (ulong)tcpPacket.PayloadData.Length, tcpPacket.PayloadData, (ulong)tcpPacket.PayloadData.Length, tcpPacket.Syn, ipPacket.SourceAddress.Address, ipPacket.DestinationAddress.Address, (uint)tcpPacket.SourcePort, (uint)tcpPacket.DestinationPort, isTransferCompleted);
+            this.ReassembleTcp(tcpPacket.SequenceNumber, (ulong)tcpPacket.PayloadData.Length, tcpPacket.PayloadData, (ulong)tcpPacket.PayloadData.Length, tcpPacket.Synchronize, ipPacket.SourceAddress.Address, ipPacket.DestinationAddress.Address, (uint)tcpPacket.SourcePort, (uint)tcpPacket.DestinationPort, isTransferCompleted);
         }
         #endregion
 
