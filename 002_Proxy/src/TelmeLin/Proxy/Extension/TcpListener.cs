@@ -91,14 +91,13 @@ namespace TelmeLin.Proxy.Extension
                     device.Open();
                     device.Filter = "ip and tcp";
 
-                    this.IsStarted = true;
                     device.StartCapture();
+                    this.IsStarted = true;
                     this.DeviceListened += 1;
                 }
                 catch (Exception ex)
                 {
                     logger.DebugException("Unable to start TcpListener", ex);
-                    this.IsStarted = false;
                 }
             }
         }
