@@ -15,7 +15,7 @@ namespace Proxy.Tests
     {
         /// <summary>
         /// Answers GET requests on 127.0.0.1:8080: /clip.flv as application/octet-stream with an FLV
-        /// signature, /clip.mp4 as video/mp4; headers and body in one write, then closes.
+        /// signature (headers and body in two segments), /clip.mp4 as video/mp4 (in one), then closes.
         /// </summary>
         private static void Serve(System.Net.Sockets.TcpListener server, byte[] flv, byte[] mp4)
         {
@@ -33,8 +33,17 @@ namespace Proxy.Tests
                     var isFlv = request.ToString().StartsWith("GET /clip.flv");
                     var body = isFlv ? flv : mp4;
                     var head = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 200 OK\r\nContent-Type: {0}\r\nContent-Length: {1}\r\nConnection: close\r\n\r\n", isFlv ? "application/octet-stream" : "video/mp4", body.Length));
-                    var answer = head.Concat(body).ToArray();
-                    stream.Write(answer, 0, answer.Length);
+                    if (isFlv)
+                    {
+                        stream.Write(head, 0, head.Length);
+                        Thread.Sleep(50);
+                        stream.Write(body, 0, body.Length);
+                    }
+                    else
+                    {
+                        var answer = head.Concat(body).ToArray();
+                        stream.Write(answer, 0, answer.Length);
+                    }
                 }
             }
         }

@@ -90,6 +90,11 @@ namespace TelmeLin.Proxy.Extension
         private bool httpProtocolStartDetected;
 
         /// <summary>
+        /// A response's headers filled their whole segment: the FLV signature is looked for in the next one.
+        /// </summary>
+        private bool flvSignaturePending;
+
+        /// <summary>
         /// The http response length.
         /// </summary>
         private uint lastHttpResponseLength;
@@ -381,11 +386,20 @@ namespace TelmeLin.Proxy.Extension
                 {
                     var isFlash = this.flvContentTypes.Contains(contentType) || IsFLVDataStream(data, dataOffset);
                     uint.TryParse(contentLength, out this.lastHttpResponseLength);
+                    this.flvSignaturePending = !isFlash && dataOffset == data.Length;
 
                     if (isFlash && this.FlashVideoDetected != null)
                     {
                         this.data_out_file = this.FlashVideoDetected(this, this.lastHTTPRequestURL, this.lastHttpResponseLength);
                     }
+                }
+            }
+            else if (this.flvSignaturePending)
+            {
+                this.flvSignaturePending = false;
+                if (IsFLVDataStream(data, 0) && this.FlashVideoDetected != null)
+                {
+                    this.data_out_file = this.FlashVideoDetected(this, this.lastHTTPRequestURL, this.lastHttpResponseLength);
                 }
             }
 
