@@ -90,6 +90,11 @@ namespace TelmeLin.Proxy.Extension
         private bool httpProtocolStartDetected;
 
         /// <summary>
+        /// A response's headers filled their whole segment: the FLV signature is looked for in the next one.
+        /// </summary>
+        private bool flvSignaturePending;
+
+        /// <summary>
         /// The http response length.
         /// </summary>
         private uint lastHttpResponseLength;
@@ -285,7 +290,7 @@ namespace TelmeLin.Proxy.Extension
                 }
             }
 
-            this.ReassembleTcp(tcpPacket.SequenceNumber, (ulong)tcpPacket.PayloadData.Length, tcpPacket.PayloadData, (ulong)tcpPacket.PayloadData.Length, tcpPacket.Syn, ipPacket.SourceAddress.Address, ipPacket.DestinationAddress.Address, (uint)tcpPacket.SourcePort, (uint)tcpPacket.DestinationPort, isTransferCompleted);
+            this.ReassembleTcp(tcpPacket.SequenceNumber, (ulong)tcpPacket.PayloadData.Length, tcpPacket.PayloadData, (ulong)tcpPacket.PayloadData.Length, tcpPacket.Synchronize, ipPacket.SourceAddress.Address, ipPacket.DestinationAddress.Address, (uint)tcpPacket.SourcePort, (uint)tcpPacket.DestinationPort, isTransferCompleted);
         }
         #endregion
 
@@ -381,11 +386,20 @@ namespace TelmeLin.Proxy.Extension
                 {
                     var isFlash = this.flvContentTypes.Contains(contentType) || IsFLVDataStream(data, dataOffset);
                     uint.TryParse(contentLength, out this.lastHttpResponseLength);
+                    this.flvSignaturePending = !isFlash && dataOffset == data.Length;
 
                     if (isFlash && this.FlashVideoDetected != null)
                     {
                         this.data_out_file = this.FlashVideoDetected(this, this.lastHTTPRequestURL, this.lastHttpResponseLength);
                     }
+                }
+            }
+            else if (this.flvSignaturePending)
+            {
+                this.flvSignaturePending = false;
+                if (IsFLVDataStream(data, 0) && this.FlashVideoDetected != null)
+                {
+                    this.data_out_file = this.FlashVideoDetected(this, this.lastHTTPRequestURL, this.lastHttpResponseLength);
                 }
             }
 
