@@ -25,7 +25,6 @@ using VD.Core;
 using VD.Core.VideoConversion;
 using VD.Core.Video.Impl;
 using VD.Core.ErrorManagement;
-using VD.Core.VideoLibrary;
 
 namespace TelmeLin.UI
 {

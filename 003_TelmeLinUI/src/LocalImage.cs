@@ -3,6 +3,7 @@ using System.Windows.Data;
 using System.Windows.Media.Imaging;
 using VD.Core.Common;
 using System.Windows.Markup;
+using System.Web.UI;
 
 namespace TelmeLin.UI
 {

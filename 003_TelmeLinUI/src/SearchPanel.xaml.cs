@@ -8,18 +8,13 @@ using System.Windows.Controls;
 using VD.Core.Integration;
 using System.Windows.Input;
 using VD.Core.Settings;
-using VD.Core.Video.Exporter;
-using VD.Core.Resources;
 using VD.Core.Video.Search;
 using VD.Core.ErrorManagement;
 using WPFLocalization;
 using System.Threading;
 using System.Collections.Generic;
-using VD.UI;
 using VD.Core.Feeds;
 using System.ComponentModel;
-using VD.Core.Patterns;
-using VD.Core.Services;
 using NLog;
 
 using Label = System.Windows.Controls.Label;

@@ -1,8 +1,6 @@
 using VD.Core.Video.Search;
-using TelmeLin.Core.Evvezo;
 using System.Collections.Generic;
 using System.Text;
-using VD.Core.Interfaces;
 using NLog;
 
 namespace TelmeLin.UI

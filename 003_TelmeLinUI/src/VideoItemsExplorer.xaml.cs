@@ -15,15 +15,9 @@ using WPFLocalization;
 
 using WDocument = System.Windows.Documents;
 
-using VD.Web.Feed;
-using VD.Core.Evvezo;
 using VD.Core.Common;
-using VD.Feed;
-using VD.Web.Crawling;
-using VD.Core.Essentials;
 using VD.Core.Video.Search;
 using System.Windows.Controls.Primitives;
-using NLog;
 
 namespace TelmeLin.UI
 {
