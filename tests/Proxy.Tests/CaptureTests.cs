@@ -14,25 +14,40 @@ namespace Proxy.Tests
     public class CaptureTests
     {
         /// <summary>
-        /// Answers GET requests on 127.0.0.1:8080: /clip.flv as application/octet-stream with an FLV
-        /// signature (headers and body in two segments), /clip.mp4 as video/mp4 (in one), then closes.
+        /// Answers GET requests on 127.0.0.1:8080, keeping connections alive: /clip.flv as application/octet-stream
+        /// with an FLV signature (headers and body in two segments), /clip.mp4 as video/mp4 (in one).
         /// </summary>
         private static void Serve(System.Net.Sockets.TcpListener server, byte[] flv, byte[] mp4)
         {
             while (true)
             {
-                using (var client = server.AcceptTcpClient())
+                var client = server.AcceptTcpClient();
+                new Thread(() => { try { Answer(client, flv, mp4); } catch (IOException) { } }) { IsBackground = true }.Start();
+            }
+        }
+
+        private static void Answer(TcpClient client, byte[] flv, byte[] mp4)
+        {
+            using (client)
+            {
+                var stream = client.GetStream();
+                while (true)
                 {
-                    var stream = client.GetStream();
                     var request = new StringBuilder();
-                    while (!request.ToString().Contains("\r\n\r\n"))
+                    while (!request.ToString().EndsWith("\r\n\r\n"))
                     {
-                        request.Append((char)stream.ReadByte());
+                        var next = stream.ReadByte();
+                        if (next < 0)
+                        {
+                            return;
+                        }
+
+                        request.Append((char)next);
                     }
 
                     var isFlv = request.ToString().StartsWith("GET /clip.flv");
                     var body = isFlv ? flv : mp4;
-                    var head = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 200 OK\r\nContent-Type: {0}\r\nContent-Length: {1}\r\nConnection: close\r\n\r\n", isFlv ? "application/octet-stream" : "video/mp4", body.Length));
+                    var head = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 200 OK\r\nContent-Type: {0}\r\nContent-Length: {1}\r\n\r\n", isFlv ? "application/octet-stream" : "video/mp4", body.Length));
                     if (isFlv)
                     {
                         stream.Write(head, 0, head.Length);

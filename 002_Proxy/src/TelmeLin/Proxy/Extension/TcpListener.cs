@@ -88,7 +88,7 @@ namespace TelmeLin.Proxy.Extension
 
                     device.OnPacketArrival += new PacketArrivalEventHandler(this.device_OnPacketArrival);
 
-                    device.Open();
+                    device.Open(new DeviceConfiguration { Snaplen = 262144 });
                     device.Filter = "ip and tcp";
 
                     device.StartCapture();

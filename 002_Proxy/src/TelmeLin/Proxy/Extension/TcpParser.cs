@@ -443,10 +443,12 @@ namespace TelmeLin.Proxy.Extension
             if (this.FlashVideoDownloaded != null && this.data_out_file != null)
             {
                 this.FlashVideoDownloaded(this, new FlashVideoParceEventArgs { URL = this.lastHTTPRequestURL, ContentLength = contentLength });
+                this.data_out_file = null;
             }
 
             this.httpProtocolStartDetected = false;
             this.lastHttpResponseLength = 0;
+            this.bytes_written[0] = this.bytes_written[1] = 0;
 
             this.logFileIndex++;
         }
