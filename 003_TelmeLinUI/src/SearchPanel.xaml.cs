@@ -8,18 +8,13 @@ using System.Windows.Controls;
 using VD.Core.Integration;
 using System.Windows.Input;
 using VD.Core.Settings;
-using VD.Core.Video.Exporter;
-using VD.Core.Resources;
 using VD.Core.Video.Search;
 using VD.Core.ErrorManagement;
 using WPFLocalization;
 using System.Threading;
 using System.Collections.Generic;
-using VD.UI;
 using VD.Core.Feeds;
 using System.ComponentModel;
-using VD.Core.Patterns;
-using VD.Core.Services;
 using NLog;
 
 using Label = System.Windows.Controls.Label;
@@ -52,6 +47,14 @@ namespace TelmeLin.UI
 			this.itemsExplorer.BatchDownload += new EventHandler<BatchDownloadEventArgs>(itemsExplorer_BatchDownload);
 			this.playlistExplorer.GoBack += new EventHandler<EventArgs>(itemsExplorer_GoBack);
 			this.playlistExplorer.BatchDownload += new EventHandler<BatchDownloadEventArgs>(this.itemsExplorer_BatchDownload);
+			foreach (VideoItemsExplorer explorer in new[] { this.itemsExplorer, this.playlistExplorer })
+			{
+				explorer.Download += new EventHandler<DownloadEventArgs>(OnDownload);
+				explorer.Play += new EventHandler<UrlEventArgs>(itemsExplorer_Play);
+				explorer.Browse += new EventHandler<UrlEventArgs>(itemsExplorer_Browse);
+				explorer.AskMore += new EventHandler<EventArgs>(itemsExplorer_AskMore);
+				explorer.ExpandGroup += new EventHandler<VideoItemGoupEventArgs>(itemsExplorer_ExpandGroup);
+			}
 		}
 
 		string _searchName;
@@ -576,7 +579,7 @@ namespace TelmeLin.UI
 		{
 			if(this.itemsExplorer !=null)
 			{
-				this.itemsExplorer.DisplayMode=this.rbThumbnailsMode.IsChecked == true ? VideoItemsExplorer.ExplorerMode.Thumbnails : VideoItemsExplorer.ExplorerMode.Grid;
+				this.itemsExplorer.DisplayMode=this.rbThumbnailsMode.IsChecked == true ? VideoItemsExplorer.ExplorerMode.Thumbnail : VideoItemsExplorer.ExplorerMode.Grid;
 			}
 
 		}
