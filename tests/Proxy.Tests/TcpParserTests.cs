@@ -22,9 +22,9 @@ namespace Proxy.Tests
         public void ReassemblesOutOfOrderAndOverlappingSegments()
         {
             var body = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
-            var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: video/x-flv\r\nContent-Length: 3000\r\n\r\n");
+            var head = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-type: video/x-flv\r\nContent-length: 3000\r\n\r\n");
             var response = head.Concat(body).ToArray();
-            var request = Segment(false, 500, Encoding.ASCII.GetBytes("GET /v/clip.flv HTTP/1.1\r\nHost: videos.example\r\n\r\n"));
+            var request = Segment(false, 500, Encoding.ASCII.GetBytes("GET /v/clip.flv HTTP/1.0\r\nHost: videos.example\r\n\r\n"));
             var parser = new TcpParser(new TcpIpConnection(request, null));
             var written = new MemoryStream();
             string detectedUrl = null, downloadedUrl = null;

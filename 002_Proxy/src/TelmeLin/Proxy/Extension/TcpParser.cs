@@ -325,7 +325,7 @@ namespace TelmeLin.Proxy.Extension
 
             string dataStr = System.Text.Encoding.ASCII.GetString(data);
             var requestFirstLine = TextUtil.JustBefore(dataStr, "\r\n");
-            var isRequest = (requestFirstLine.StartsWith("GET") || requestFirstLine.StartsWith("POST")) && requestFirstLine.EndsWith("HTTP/1.1");
+            var isRequest = (requestFirstLine.StartsWith("GET") || requestFirstLine.StartsWith("POST")) && (requestFirstLine.EndsWith("HTTP/1.1") || requestFirstLine.EndsWith("HTTP/1.0"));
             var isResponse = requestFirstLine.StartsWith("HTTP/1.");
 
             if (this.httpProtocolStartDetected)
@@ -350,13 +350,13 @@ namespace TelmeLin.Proxy.Extension
                     }
                 }
 
-                var contentType = TextUtil.JustAfter(headers, "Content-Type: ", "\r\n");
+                var contentType = TextUtil.JustAfter(headers.ToLowerInvariant(), "content-type: ", "\r\n");
                 if (contentType != null && contentType.Contains(";"))
                 {
                     contentType = TextUtil.JustBefore(contentType, ";");
                 }
 
-                var contentLength = TextUtil.JustAfter(headers, "Content-Length: ", "\r\n");
+                var contentLength = TextUtil.JustAfter(headers.ToLowerInvariant(), "content-length: ", "\r\n");
                 dataOffset = headers.Length > 0 && headers.Length < dataStr.Length ? headers.Length + 4 : headers.Length;
 
                 if (isRequest)

@@ -143,14 +143,14 @@ namespace VD.Core.VideoCaching
         /// Adds or updates the history item of the url and opens a new cache file for its body.
         /// </summary>
         /// <param name="url">The video url.</param>
-        /// <returns>The cache file stream, or <c>null</c> when the url is being written already.</returns>
+        /// <returns>The cache file stream, or <c>null</c> when the url is unknown or being written already.</returns>
         public Stream GetCacheItemTargetStream(string url)
         {
             logger.Trace("GetCacheItemTargetStream " + url);
             FileStream stream;
             lock (this.syncRoot)
             {
-                if (this.openStreams.ContainsKey(url))
+                if (string.IsNullOrEmpty(url) || this.openStreams.ContainsKey(url))
                 {
                     return null;
                 }
