@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using VD.Core.Settings;
 using Xunit;
 
@@ -15,6 +18,31 @@ namespace Proxy.Tests
             cache.CloseStream(url);
             cache.CloseStream(url);
             Thread.Sleep(30);
+        }
+
+        [Fact]
+        public void HistoryChangesArePostedToTheContextOfTheCreatingThread()
+        {
+            var context = new QueueContext();
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            var cache = TestEnv.NewCache(Path.Combine(TestEnv.Folder, "ui"));
+            SynchronizationContext.SetSynchronizationContext(previous);
+
+            Task.Run(() => Capture(cache, "http://b.example/1.flv", 10)).Wait();
+            Assert.Empty(cache.History);
+            context.Posted.ForEach(p => p());
+            Assert.Single(cache.History);
+        }
+
+        private class QueueContext : SynchronizationContext
+        {
+            public readonly List<Action> Posted = new List<Action>();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                this.Posted.Add(() => d(state));
+            }
         }
 
         [Fact]
