@@ -20,13 +20,10 @@ namespace FlashAxLib
         public string Movie { get; set; }
 
         /// <summary>
-        /// True once Play was called.
+        /// Shows what would play.
         /// </summary>
-        public bool Playing { get; private set; }
-
         public void Play()
         {
-            Playing = true;
             Text = Movie + "?" + FlashVars;
         }
     }

@@ -95,11 +95,11 @@ namespace WPFLocalization
 
         public static readonly DependencyProperty DefaultAssemblyProperty =
             DependencyProperty.RegisterAttached("DefaultAssembly", typeof(string), typeof(ResxLocalizationProvider),
-                new PropertyMetadata((d, e) => { defaultAssembly = (string)e.NewValue; resources = null; }));
+                new PropertyMetadata(OnDefaultAssemblyChanged));
 
         public static readonly DependencyProperty DefaultDictionaryProperty =
             DependencyProperty.RegisterAttached("DefaultDictionary", typeof(string), typeof(ResxLocalizationProvider),
-                new PropertyMetadata((d, e) => { defaultDictionary = (string)e.NewValue; resources = null; }));
+                new PropertyMetadata(OnDefaultDictionaryChanged));
 
         public static string GetDefaultAssembly(DependencyObject obj)
         {
@@ -119,6 +119,18 @@ namespace WPFLocalization
         public static void SetDefaultDictionary(DependencyObject obj, string value)
         {
             obj.SetValue(DefaultDictionaryProperty, value);
+        }
+
+        private static void OnDefaultAssemblyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            defaultAssembly = (string)e.NewValue;
+            resources = null;
+        }
+
+        private static void OnDefaultDictionaryChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            defaultDictionary = (string)e.NewValue;
+            resources = null;
         }
 
         internal static ResourceManager Resources
