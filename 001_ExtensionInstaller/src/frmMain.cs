@@ -496,8 +496,7 @@ namespace ExtensionInstaller
         }
 
         /// <summary>
-        /// The bar keeps its current Value, so it shows how far the failed step got. A missing file
-        /// or folder is named after the message.
+        /// The bar keeps its current Value, so it shows how far the failed step got.
         /// </summary>
         private void ReportAProblem(Exception ex)
         {
@@ -505,7 +504,7 @@ namespace ExtensionInstaller
                 return;
 
             lblProgressDetails.ForeColor = Color.Red;
-            lblProgressDetails.Text = ex is FileNotFoundException missed ? ex.Message + ": " + Path.GetFileName(missed.FileName) : ex.Message;
+            lblProgressDetails.Text = ex.Message;
             pbProgress.ForeColor = Color.Red;
             pbProgress.MarqueeAnimationSpeed = 0;
         }

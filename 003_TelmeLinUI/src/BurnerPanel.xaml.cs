@@ -346,12 +346,12 @@ namespace TelmeLin.UI
         }
 
         /// <summary>
-        /// Sets the disc maximum to free + used for the selected recorder. With no selection, or a
-        /// device with no recorder id, the maximum stays at its last value.
+        /// Sets the disc maximum to free + used for the selected recorder, or to a DVD's capacity for
+        /// the image file. With no selection the maximum stays at its last value.
         /// </summary>
         private void UpdateMediaCapacity()
         {
-            if (cbDevices.SelectedItem != null && !string.IsNullOrEmpty(((BurningDevice)cbDevices.SelectedItem).UniqueRecorderId))
+            if (cbDevices.SelectedItem != null)
             {
 
                 long free;
@@ -360,8 +360,6 @@ namespace TelmeLin.UI
                 int r = 0;
                 bool isCompatible;
                 BurningDevice device = (BurningDevice)cbDevices.SelectedItem;
-                // This always holds, because the outer condition already requires a non-empty
-                // recorder id, so the image-file branch below is never taken.
                 if (!string.IsNullOrEmpty(device.UniqueRecorderId))
                 {
                     BurningManager.Instance.GetMediaCapacity(device.UniqueRecorderId, out free, out used, out isCompatible, out a, out r);

@@ -188,8 +188,11 @@ namespace TelmeLin.UI
                         // entities and DTD files from being fetched.
                         settings.ProhibitDtd = false;
                         settings.XmlResolver = null;
-                        XmlReader reader = XmlReader.Create(feedDescription.Location.URL, settings);
-                        XDocument infoXML = XDocument.Load(reader);
+                        XDocument infoXML;
+                        using (XmlReader reader = XmlReader.Create(feedDescription.Location.URL, settings))
+                        {
+                            infoXML = XDocument.Load(reader);
+                        }
 
             ParseRss(feedDescription, infoXML, results, feedDescription.ConversionProfileIdentity , feedDescription.AutoDownload);
                         // DownloadSince is stamped only after the feed parsed without throwing, so

@@ -197,7 +197,7 @@ namespace TelmeLin.UI
 			if (searchParams != null)
 			{
 				this.videoSearchThread = new Thread(new ParameterizedThreadStart(Search));
-				searchParams.SearchStartIndex = items_count + 1;
+				searchParams.SearchStartIndex = objectBrowser.ItemCount + 1;
 				this.videoSearchThread.Start(searchParams);
 			}
 			else
@@ -283,8 +283,8 @@ namespace TelmeLin.UI
 						txtWarning.Visibility = itemsBrowser.ItemCount > 0 ? Visibility.Hidden : Visibility.Visible;
 					}
 				}));
-				// Running total used for the next start index; e.g. after a first page of 40,
-				// ContinueSearch starts at 41.
+				// Running total of this search. ContinueSearch starts from the list's own count,
+				// e.g. at 41 after a first page of 40.
 				items_count += infos.Results.Count;
 				
 			}

@@ -213,7 +213,7 @@ namespace ExtensionInstaller.Tests
                 ((CheckBox)control("chkBrowserFireFox")).Checked = true;
                 click("btnNext_Click");
                 Assert.Equal(Color.Red, control("lblProgressDetails").ForeColor);
-                Assert.Equal("Required file missed: npTelmeLin.dll", control("lblProgressDetails").Text);
+                Assert.Equal("Required file missed", control("lblProgressDetails").Text);
                 Assert.True(control("btnFinish").Enabled);
                 Assert.True(control("panelProgress").Visible);
             });

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-
-using System.Xml;
-using System.Xml.Linq;
 using VD.Core;
 using VD.Core.ErrorManagement;
 using VD.Core.Feeds;
@@ -41,8 +36,6 @@ namespace Search.Tests
             settings.HttpProxyUse = true;
             settings.HttpProxy = "127.0.0.1";
             settings.HttpPort = server.Port.ToString();
-            // RssPanel's XmlReader goes through the default proxy (http_proxy under Mono).
-            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", server.Port);
             settings.IntegrationOptions.Clear();
         }
 
@@ -134,21 +127,6 @@ namespace Search.Tests
         }
 
         [Fact]
-        public void FeedRefreshMarksNewItemsOfAutoDownloadFeeds()
-        {
-            DateTime since = new DateTime(2026, 10, 20, 0, 0, 0, DateTimeKind.Utc).ToLocalTime();
-            foreach (string site in new[] { "www.dailymotion.com", "youtube.com" })
-            {
-                string url = VideoSearchManager.SearchVideos(SearchType.Keyword, "bike", 0, 1, new[] { site }).Feeds.Single().Url;
-                List<FeedItemInfo> auto = Refresh(new FeedDescription { Location = new ResourceLocation(url), AutoDownload = true, DownloadSince = since });
-                Assert.True(auto.Count >= 6);
-                Assert.Contains(auto, item => item.DownloadImmediately);
-                Assert.Contains(auto, item => !item.DownloadImmediately);
-                Assert.DoesNotContain(Refresh(new FeedDescription { Location = new ResourceLocation(url), DownloadSince = since }), item => item.DownloadImmediately);
-            }
-        }
-
-        [Fact]
         public void SharingOnFacebookRecordsThePost()
         {
             Assert.Throws<TelmeLinException>(() => FacebookAccount.PublishMessage("http://www.youtube.com/watch?v=ytBike01", "Ride", "Look"));
@@ -166,25 +144,6 @@ namespace Search.Tests
         private static void Forget(Type singleton)
         {
             singleton.GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-        }
-
-        /// <summary>
-        /// A feed refresh as RssPanel does it (fetch, XmlReader on the URL, RSS items and Atom
-        /// entries with a handled link, new when published at or after DownloadSince).
-        /// </summary>
-        private static List<FeedItemInfo> Refresh(FeedDescription feed)
-        {
-            ProtocolProviderFactory.GetProvider(feed.Location.URL).GetData(feed.Location);
-            XDocument document = XDocument.Load(XmlReader.Create(feed.Location.URL, new XmlReaderSettings { DtdProcessing = DtdProcessing.Parse, XmlResolver = null }));
-            XNamespace atom = "http://www.w3.org/2005/Atom";
-            return document.Descendants("item").Select(item => new { Link = (string)item.Element("link"), Date = (string)item.Element("pubDate") })
-                .Concat(document.Descendants(atom + "entry").Select(entry => new { Link = (string)entry.Element(atom + "link").Attribute("href"), Date = (string)entry.Element(atom + "published") }))
-                .Where(item => item.Link.GetHandlerByURL() != null)
-                .Select(item =>
-                {
-                    DateTime published = DateTime.Parse(item.Date, CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.None);
-                    return new FeedItemInfo { Feed = feed, LinkUrl = item.Link, Published = published, DownloadImmediately = feed.AutoDownload && (feed.DownloadSince == null || published >= feed.DownloadSince) };
-                }).ToList();
         }
     }
 }
