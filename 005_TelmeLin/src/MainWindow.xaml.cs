@@ -48,6 +48,7 @@ namespace TelmeLin
             trayIcon.Icon = System.Drawing.SystemIcons.Application;
             trayIcon.Text = LocExtension.GetString("ApplicationName");
             trayIcon.DoubleClick += (s, e) => { Show(); WindowState = WindowState.Normal; Activate(); };
+            trayIcon.ContextMenu = new System.Windows.Forms.ContextMenu(new[] { new System.Windows.Forms.MenuItem(LocExtension.GetString("Exit"), (s, e) => Exit()) });
 
             downloadPanel.ConversionProfiles = ConversionProfileManager.Instance.AdvancedProfiles;
             historyPanel.ConversionProfile = DefaultProfile;
@@ -91,7 +92,7 @@ namespace TelmeLin
         /// <summary>
         /// The profile used when an event names none: the user's first favourite, else "VideoFHD".
         /// </summary>
-        private static VideoConversionProfile DefaultProfile
+        internal static VideoConversionProfile DefaultProfile
         {
             get
             {
@@ -158,30 +159,21 @@ namespace TelmeLin
             batch.DownloadBatchList(string.Join("\r\n", e.Urls), e.DefaultFolder ?? settings.DefaultDirectory, e.ConversionProfile ?? DefaultProfile);
         }
 
+        /// <summary>
+        /// The explorer has already started these downloads (Panel_Download); only the balloon is left.
+        /// </summary>
         private void RssPanel_NewDownloadTasks(object sender, EventArgs<IList<MovieInfo>> e)
         {
-            foreach (var movie in e.Value)
-            {
-                var feedItem = movie as FeedItemInfo;
-                var profile = ConversionProfileManager.Instance.AdvancedProfiles.FirstOrDefault(p => p.Identity == movie.PreferedConversionProfileIdentity);
-                Download(movie.LinkUrl, false, feedItem != null ? feedItem.DefaultDownloadLocation : null, profile, null, true);
-            }
             if (e.Value.Count > 0 && settings.ShowNotificationNewRSSDownloads)
             {
+                trayIcon.Visible = true;
                 trayIcon.ShowBalloonTip(5000, LocExtension.GetString("ApplicationName"), LocExtension.GetString("NewRSSDownloads"), System.Windows.Forms.ToolTipIcon.Info);
             }
         }
 
         private void Panel_Play(object sender, UrlEventArgs e)
         {
-            if (VideoPlayer.IsPlayerInstalled())
-            {
-                new VideoPlayer { VideoUrl = e.Url, Owner = this }.Show();
-            }
-            else
-            {
-                new Viewer { Owner = this, VideoUrl = e.Url }.Show();
-            }
+            new Viewer { Owner = this, VideoUrl = e.Url }.Show();
         }
 
         private void Panel_ActivityChange(object sender, EventArgs e)
@@ -201,6 +193,7 @@ namespace TelmeLin
             window.HistoryCatcherSettingsChanged += (s, e) => StartHistoryCatcher();
             window.ShowDialog();
             downloadPanel.ConversionProfiles = ConversionProfileManager.Instance.AdvancedProfiles;
+            historyPanel.ConversionProfile = DefaultProfile;
         }
 
         private void Tasks_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -268,10 +261,11 @@ namespace TelmeLin
         {
             RoutedEventHandler openLink = (s, e) =>
             {
-                string link = ((string)((System.Windows.Controls.Button)s).Tag).Split(';')[0];
-                if (!string.IsNullOrEmpty(link))
+                // Cancel and Decline carry their own text as Tag, not "link;param".
+                string[] tag = ((string)((System.Windows.Controls.Button)s).Tag).Split(';');
+                if (tag.Length > 1 && !string.IsNullOrEmpty(tag[0]))
                 {
-                    OpenBrowser(link);
+                    OpenBrowser(tag[0]);
                 }
             };
             new BackMessageViewer(openLink, openLink).Show(broadcast);
@@ -301,6 +295,14 @@ namespace TelmeLin
                 Hide();
                 return;
             }
+            Exit();
+        }
+
+        /// <summary>
+        /// Stops the history catcher and the active tasks and ends the program.
+        /// </summary>
+        private void Exit()
+        {
             exiting = true;
             if (historyCatcher != null)
             {
@@ -342,6 +344,11 @@ namespace TelmeLin
                 }
             };
             update.Show();
+        }
+
+        private void mnuBatchAdd_Click(object sender, RoutedEventArgs e)
+        {
+            new BatchAddWindow { Owner = this }.Show();
         }
 
         private void mnuDevMessages_Click(object sender, RoutedEventArgs e)

@@ -6,6 +6,8 @@ using TelmeLin.UI;
 using VD.Core.Settings;
 using WPFLocalization;
 
+[assembly: System.Reflection.AssemblyVersion("1.0.0.0")]
+
 namespace TelmeLin
 {
     /// <summary>

@@ -69,7 +69,7 @@ namespace VD.Core.Tests
             List<string> changed = new List<string>();
             settings.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
             settings.DefaultDirectory = "/videos/main";
-            settings.EnableHistoryCatcher = false;
+            settings.EnableHistoryCatcher = true;
             settings.DefaultCloseAction = ApplicationSettings.CloseActions.Exit;
             settings.MaxCacheFolderSizeBytes = 5000L * 1024 * 1024;
             settings.HttpProxyUse = true;
@@ -91,7 +91,7 @@ namespace VD.Core.Tests
             ApplicationSettings loaded = Reload();
             Assert.NotSame(settings, loaded);
             Assert.Equal("/videos/main", loaded.DefaultDirectory);
-            Assert.False(loaded.EnableHistoryCatcher);
+            Assert.True(loaded.EnableHistoryCatcher);
             Assert.Equal(ApplicationSettings.CloseActions.Exit, loaded.DefaultCloseAction);
             Assert.Equal(5000L * 1024 * 1024, loaded.MaxCacheFolderSizeBytes);
             Assert.True(loaded.HttpProxyUse);

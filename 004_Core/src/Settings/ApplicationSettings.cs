@@ -146,7 +146,7 @@ namespace VD.Core.Settings
 
         public bool ProvideUsageInformation { get => Get(false); set => Set(value); }
 
-        public bool EnableHistoryCatcher { get => Get(true); set => Set(value); }
+        public bool EnableHistoryCatcher { get => Get(false); set => Set(value); }
 
         public bool RunOnLoad { get => Get(false); set => Set(value); }
 
