@@ -19,7 +19,7 @@ namespace TelmeLin
 
         private void btnDownloadAll_Click(object sender, RoutedEventArgs e)
         {
-            var batch = new BatchAddProcess { Owner = this };
+            var batch = new BatchAddProcess { Owner = this.Owner };
             batch.Show();
             batch.DownloadBatchList(txtUrls.Text, ApplicationSettings.Instance.DefaultDirectory, MainWindow.DefaultProfile);
             Close();
@@ -38,7 +38,7 @@ namespace TelmeLin
             {
                 return;
             }
-            var batch = new BatchAddProcess { Owner = this };
+            var batch = new BatchAddProcess { Owner = this.Owner };
             batch.Show();
             batch.MergeBatchList(txtUrls.Text, Path.GetDirectoryName(dialog.FileName), Path.GetFileName(dialog.FileName), profile);
             Close();
