@@ -1,6 +1,7 @@
 // Stand-in for the WebBrowserWithProxy library (not served by any registry): a WinForms
 // WebBrowser that goes through its own proxy. With a proxy set, Goto fetches the page through
-// it and shows the text; without one it navigates as the plain WebBrowser does.
+// it and shows the text, or the error's text when the fetch fails; without one it navigates as
+// the plain WebBrowser does.
 using System;
 using System.Net;
 using System.Windows.Forms;
@@ -47,7 +48,15 @@ namespace CSWebBrowserWithProxy
                     proxy.Credentials = new NetworkCredential(Proxy.UserName, Proxy.Password);
                 }
                 client.Proxy = proxy;
-                DocumentText = client.DownloadString(new Uri(url));
+                try
+                {
+                    DocumentText = client.DownloadString(new Uri(url));
+                }
+                catch (WebException e)
+                {
+                    // As a browser shows its error page.
+                    DocumentText = WebUtility.HtmlEncode(e.Message);
+                }
             }
         }
     }

@@ -16,7 +16,7 @@ namespace WebServer
     /// <summary>
     /// A small HTTP/1.1 proxy-style server: it takes absolute-form request lines
     /// ("GET http://host/path HTTP/1.1") and origin-form ones with a Host header, one request per
-    /// connection (Connection: close).
+    /// connection (Connection: close, and Proxy-Connection: close for clients that see it as a proxy).
     /// </summary>
     public class StandInServer : IDisposable
     {
@@ -404,7 +404,7 @@ namespace WebServer
                 {
                     head.AppendFormat("{0}: {1}\r\n", header.Key, header.Value);
                 }
-                head.Append("Connection: close\r\n\r\n");
+                head.Append("Connection: close\r\nProxy-Connection: close\r\n\r\n");
                 byte[] headBytes = Encoding.UTF8.GetBytes(head.ToString());
                 stream.Write(headBytes, 0, headBytes.Length);
                 if (request != null && request.Method == "HEAD")

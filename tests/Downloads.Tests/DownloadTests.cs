@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -29,6 +30,7 @@ namespace Downloads.Tests
 
         private const string YouTube1 = "http://www.youtube.com/watch?v=Tst0001";
         private const string YouTube2 = "http://www.youtube.com/watch?v=Tst0002";
+        private const string YouTube3 = "http://www.youtube.com/watch?v=Tst0003";
         private const string Google = "http://video.google.com/videoplay?docid=4711";
         private const string Yahoo = "http://video.yahoo.com/watch/1200345";
         private const string DailyMotion = "http://www.dailymotion.com/video/x7tst01_moving-pattern";
@@ -231,6 +233,44 @@ namespace Downloads.Tests
             WaitFor(() => manager.Tasks.All(t => t.Status == TaskStatus.Done));
             string[] names = manager.Tasks.Select(t => Path.GetFileName(t.ResultFile)).OrderBy(n => n).ToArray();
             Assert.Equal(new[] { "A moving test pattern.flv", "PAL bars with a tone.mp4", "Test card_ colour bars & tone(0).flv", "Test card_ colour bars & tone.flv" }, names);
+        }
+
+        [Fact]
+        public void SecondDownloadOfOneSiteFinishesWhileTheFirstRuns()
+        {
+            // At 1 KB/s the first download's two connections stay open for about 3.7 and 7.4 s; the
+            // limit is then lifted, so that only those connections could hold the second back.
+            ApplicationSettings.Instance.MaxDownloadSpeedLimit = 1;
+            DownloadTask first = manager.AddDownloadTask(YouTube1, Path.Combine(videos, "first.flv"), 2, null, false);
+            WaitFor(() => first.Size > 0 && first.Segments.All(s => s.Received > 0));
+            ApplicationSettings.Instance.MaxDownloadSpeedLimit = 0;
+            DownloadTask second = manager.AddDownloadTask(YouTube2, Path.Combine(videos, "second.flv"), 2, null, false);
+            WaitFor(() => second.Status == TaskStatus.Done, 2);
+            Assert.Equal(TaskStatus.Downloading, first.Status);
+            Assert.Equal(CatalogFile("www.youtube.com", "yt2.flv"), File.ReadAllBytes(second.ResultFile));
+        }
+
+        [Fact]
+        public void SamePageAddedTwiceGivesTwoWholeFiles()
+        {
+            // As DownloadPanel: both adds get the same free name while neither task has ended.
+            string target = Path.Combine(videos, "twice.flv");
+            DownloadTask[] tasks = { manager.AddDownloadTask(YouTube1, target, 2, null, false), manager.AddDownloadTask(YouTube1, target, 2, null, false) };
+            WaitFor(() => tasks.All(t => t.Status == TaskStatus.Done || t.Status == TaskStatus.Error));
+            Assert.All(tasks, t => Assert.Equal(TaskStatus.Done, t.Status));
+            Assert.NotEqual(tasks[0].ResultFile, tasks[1].ResultFile);
+            Assert.All(tasks, t => Assert.Equal(CatalogFile("www.youtube.com", "yt1.flv"), File.ReadAllBytes(t.ResultFile)));
+        }
+
+        [Fact]
+        public void SpeedLimitHoldsOverBothSegments()
+        {
+            ApplicationSettings.Instance.MaxDownloadSpeedLimit = 8;
+            Stopwatch clock = Stopwatch.StartNew();
+            DownloadTask task = manager.AddDownloadTask(YouTube3, Path.Combine(videos, "limited.flv"), 2, null, false);
+            WaitFor(() => task.Status == TaskStatus.Done);
+            double least = CatalogFile("www.youtube.com", "yt3.flv").Length / (8 * 1024.0) - 0.25;
+            Assert.True(clock.Elapsed.TotalSeconds >= least, clock.Elapsed.TotalSeconds + " s, less than " + least);
         }
 
         [Fact]

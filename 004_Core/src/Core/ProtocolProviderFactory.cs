@@ -49,6 +49,9 @@ namespace VD.Core
                 int port;
                 request.Proxy = CreateProxy(settings.HttpProxy, int.TryParse(settings.HttpPort, out port) ? port : (int?)null, settings.ProxyUser, settings.ProxyPassword);
             }
+            // Not the default 2 per server (through a proxy, 2 in all): every download's segments
+            // run at once, beside the title reads and the feed refreshes.
+            request.ServicePoint.ConnectionLimit = int.MaxValue;
             request.Timeout = RequestTimeout;
             request.ReadWriteTimeout = RequestTimeout;
             request.UserAgent = "Mozilla/4.0 (compatible; TelmeLin)";

@@ -41,8 +41,9 @@ namespace VD.Core.Tasks
                 double now = throttleClock.Elapsed.TotalSeconds;
                 if (now - throttleWindowStart > 1)
                 {
+                    // The new window keeps the bytes counted but not yet waited for (by any connection).
+                    throttleBytes = Math.Max(0, throttleBytes - (long)((now - throttleWindowStart) * limit * 1024));
                     throttleWindowStart = now;
-                    throttleBytes = 0;
                 }
                 throttleBytes += bytes;
                 wait = throttleWindowStart + throttleBytes / (limit * 1024.0) - now;

@@ -103,8 +103,9 @@ namespace VD.Core.Tasks
         }
 
         /// <summary>
-        /// Idle time, AC power and shutdown of this PC (Windows: the Windows API; elsewhere the
-        /// program sets a stand-in). Null: the idle and AC conditions of the schedulers are unmet.
+        /// Idle time, AC power and shutdown of this PC (Windows: the Windows API; elsewhere none,
+        /// unless a caller such as a test sets one). Null: the idle and AC conditions of the
+        /// schedulers are unmet.
         /// </summary>
         public IMachineState MachineState { get; set; }
 
@@ -122,7 +123,10 @@ namespace VD.Core.Tasks
             Wake();
         }
 
-        /// <summary>Queues the download of the video of page url into targetFile, fetched over segments connections.</summary>
+        /// <summary>
+        /// Queues the download of the video of page url into targetFile, fetched over segments
+        /// connections; a name that a queued task or a .part file has gets the next free one.
+        /// </summary>
         public DownloadTask AddDownloadTask(string url, string targetFile, int segments, VideoConversionProfile conversionProfile, bool isAutomaticTask)
         {
             url = NormalizeUrl(url);
@@ -130,6 +134,10 @@ namespace VD.Core.Tasks
                 throw new VideoServerException("No video site handles " + url);
             if (string.IsNullOrEmpty(targetFile))
                 throw new ArgumentException("No target file given.", "targetFile");
+            Task[] queued = Snapshot();
+            Func<string, bool> taken = name => File.Exists(name + ".part") || queued.Any(t => string.Equals(t.SpecifiedTargetFile, name, StringComparison.OrdinalIgnoreCase));
+            if (taken(targetFile))
+                targetFile = GetUniqueFileName(targetFile, taken);
             DownloadTask task = new DownloadTask(url, targetFile, segments, conversionProfile, isAutomaticTask);
             Add(task);
             return task;
