@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Serialization;
 using VD.Core;
@@ -38,16 +36,12 @@ namespace Conversion.Tests
         static ConversionTests()
         {
             Environment.SetEnvironmentVariable("TELMELIN_DATA_DIR", Path.Combine(root, "data"));
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new StandInServer(port, null);
+            server = new StandInServer(0, null);
             server.Start();
             ApplicationSettings s = ApplicationSettings.Instance;
             s.HttpProxyUse = true;
             s.HttpProxy = "127.0.0.1";
-            s.HttpPort = port.ToString();
+            s.HttpPort = server.Port.ToString();
             s.EnableDownloadScheduler = false;
             s.EnableConversionScheduler = false;
             s.MaxConcurentDownloads = 0;

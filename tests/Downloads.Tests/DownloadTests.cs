@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using MachineState;
 using VD.Core.Common;
@@ -41,16 +39,12 @@ namespace Downloads.Tests
         static DownloadTests()
         {
             Environment.SetEnvironmentVariable("TELMELIN_DATA_DIR", Path.Combine(root, "data"));
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new StandInServer(port, null);
+            server = new StandInServer(0, null);
             server.Start();
             ApplicationSettings s = ApplicationSettings.Instance;
             s.HttpProxyUse = true;
             s.HttpProxy = "127.0.0.1";
-            s.HttpPort = port.ToString();
+            s.HttpPort = server.Port.ToString();
         }
 
         public DownloadTests()

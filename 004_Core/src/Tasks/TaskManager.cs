@@ -134,10 +134,8 @@ namespace VD.Core.Tasks
                 throw new VideoServerException("No video site handles " + url);
             if (string.IsNullOrEmpty(targetFile))
                 throw new ArgumentException("No target file given.", "targetFile");
-            Task[] queued = Snapshot();
-            Func<string, bool> taken = name => File.Exists(name + ".part") || queued.Any(t => string.Equals(t.SpecifiedTargetFile, name, StringComparison.OrdinalIgnoreCase));
-            if (taken(targetFile))
-                targetFile = GetUniqueFileName(targetFile, taken);
+            if (IsTakenByTask(targetFile))
+                targetFile = GetUniqueFileName(targetFile, IsTakenByTask);
             DownloadTask task = new DownloadTask(url, targetFile, segments, conversionProfile, isAutomaticTask);
             Add(task);
             return task;
@@ -162,9 +160,7 @@ namespace VD.Core.Tasks
             if (string.IsNullOrEmpty(folder))
                 folder = conversionProfile != null && !string.IsNullOrEmpty(conversionProfile.FileLocation) && Directory.Exists(conversionProfile.FileLocation)
                     ? conversionProfile.FileLocation : ApplicationSettings.Instance.DefaultDirectory;
-            Task[] queued = Snapshot();
-            string file = GetUniqueFileName(Path.Combine(folder, title.FormatFileName() + extension),
-                name => File.Exists(name + ".part") || queued.Any(t => string.Equals(t.SpecifiedTargetFile, name, StringComparison.OrdinalIgnoreCase)));
+            string file = GetUniqueFileName(Path.Combine(folder, title.FormatFileName() + extension), IsTakenByTask);
             return AddDownloadTask(url, file, 2, conversionProfile, isAutomaticTask);
         }
 
@@ -293,6 +289,12 @@ namespace VD.Core.Tasks
         }
 
         /// <summary>The tasks in priority order.</summary>
+        /// <summary>Whether a queued task or a .part file has the name.</summary>
+        private bool IsTakenByTask(string name)
+        {
+            return File.Exists(name + ".part") || Snapshot().Any(t => string.Equals(t.SpecifiedTargetFile, name, StringComparison.OrdinalIgnoreCase));
+        }
+
         private Task[] Snapshot()
         {
             lock (sync)
