@@ -189,7 +189,7 @@ namespace ExtensionInstaller.Tests
             thread.Start();
             thread.Join();
             if (failure != null)
-                throw new Exception("On the form's thread", failure);
+                throw new Exception("On the form's thread, DISPLAY=" + Environment.GetEnvironmentVariable("DISPLAY"), failure);
         }
 
         [Fact]
