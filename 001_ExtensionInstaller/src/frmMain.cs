@@ -236,6 +236,8 @@ namespace ExtensionInstaller
             extensionKey.SetValue("path", extensionPath);
             // This version must equal the folder name used below.
             extensionKey.SetValue("version", "3.2.800");
+            extensionKey.Close();
+            extensionsRootKey.Close();
             var extensionsFolder =
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Google\Chrome\User Data\Default\Extensions");
             // Files are copied only into the Default profile, and only when its Extensions folder
@@ -255,8 +257,10 @@ namespace ExtensionInstaller
             }
 
             // Chrome is started by name. If it cannot be started, the exception reaches the caller
-            // after the registry and file changes are already made.
-            Process.Start("chrome", "\"" + extensionPath + "\"");
+            // after the registry and file changes are already made. It is not waited for.
+            using (Process.Start("chrome", "\"" + extensionPath + "\""))
+            {
+            }
             ReportProgressState("Operation completed successfully");
             CompleteProcess();
         }
@@ -322,6 +326,7 @@ namespace ExtensionInstaller
             // The value points at the FireFox folder beside the installer, so that folder must
             // stay in place after install.
             ffKey.SetValue(PLUGINID_FF, ffSourcePath);
+            ffKey.Close();
 
             ReportProgressState("Operation completed successfully");
             CompleteProcess();
@@ -447,23 +452,25 @@ namespace ExtensionInstaller
 
         /// <summary>
         /// The register helpers below share one pattern. UseShellExecute must be false for
-        /// CreateNoWindow to take effect. They return as soon as the process starts and never wait
-        /// for it or read its exit code. A failed registration therefore raises nothing here, and
-        /// the next step may run before it finishes.
+        /// CreateNoWindow to take effect. They wait for the process to exit, so that an uninstall
+        /// is done before the install after it starts, but never read its exit code: a failed
+        /// registration raises nothing here.
         /// </summary>
         private void RegisterDLL(string dllPath)
         {
             ProcessStartInfo info = new ProcessStartInfo(REGSVR32, String.Format(DLL_REGISTER, dllPath));
             info.CreateNoWindow = true;
             info.UseShellExecute = false;
-            Process.Start(info);
+            using (var process = Process.Start(info))
+                process.WaitForExit();
         }
         private void UnregisterDLL(string dllPath)
         {
             ProcessStartInfo info = new ProcessStartInfo(REGSVR32, String.Format(DLL_UNREGISTER, dllPath));
             info.CreateNoWindow = true;
             info.UseShellExecute = false;
-            Process.Start(info);
+            using (var process = Process.Start(info))
+                process.WaitForExit();
         }
 
         private void RegisterAssembly(string assemblyPath)
@@ -471,14 +478,16 @@ namespace ExtensionInstaller
             ProcessStartInfo info = new ProcessStartInfo(REGASM, String.Format(ASSEMBLY_REGISTER, assemblyPath));
             info.CreateNoWindow = true;
             info.UseShellExecute = false;
-            Process.Start(info);
+            using (var process = Process.Start(info))
+                process.WaitForExit();
         }
         private void UnregisterAssembly(string assemblyPath)
         {
             ProcessStartInfo info = new ProcessStartInfo(REGASM, String.Format(ASSEMBLY_UNREGISTER, assemblyPath));
             info.CreateNoWindow = true;
             info.UseShellExecute = false;
-            Process.Start(info);
+            using (var process = Process.Start(info))
+                process.WaitForExit();
         }
 
         /// <summary>

@@ -25,8 +25,8 @@ namespace StandIns
             var words = new[] { Assembly.GetEntryAssembly().GetName().Name }
                 .Concat(args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a));
             var line = Encoding.UTF8.GetBytes(String.Join(" ", words) + "\n");
-            // The installer starts several of these at once without waiting: a lock on the file
-            // keeps their lines whole.
+            // Several of these may run at once (the installer does not wait for chrome): a lock on
+            // the file keeps their lines whole.
             using (var stream = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
             {
                 for (int tries = 0; ; tries++)

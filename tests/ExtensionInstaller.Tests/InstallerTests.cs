@@ -146,6 +146,19 @@ namespace ExtensionInstaller.Tests
         }
 
         [Fact]
+        public void SilentUninstallAndInstallRunEachStepInTurn()
+        {
+            var dir = Prepare();
+            var records = Run(dir, 0, "/silent", "/uninstall", "/install_ie", "/install_ff");
+
+            var unregister = IeFiles.Select(f => "regasm /unregister " + Path.Combine(dir, f));
+            var register = IeFiles.Select(f => "regasm /register /codebase " + Path.Combine(dir, f));
+            var plugin = Path.Combine(dir, "npTelmeLin.dll");
+            Assert.Equal(unregister.Concat(new[] { "regsvr32 /u /s " + plugin, "regsvr32 /u /s " + plugin })
+                .Concat(register).Concat(new[] { "regsvr32 /s " + plugin }), records);
+        }
+
+        [Fact]
         public void MissingFileSkipsTheBrowsersAfterIt()
         {
             var dir = Prepare();
