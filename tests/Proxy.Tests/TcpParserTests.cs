@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -47,6 +48,41 @@ namespace Proxy.Tests
             Assert.Equal(1, downloads);
             Assert.Equal(detectedUrl, downloadedUrl);
             Assert.Equal(3000, downloadedLength);
+        }
+
+        [Fact]
+        public void KeptAliveConnectionEndsEachVideoAtItsOwnLength()
+        {
+            uint clientSequence = 500, serverSequence = 7000;
+            var parser = new TcpParser(null);
+            var streams = new List<MemoryStream>();
+            var downloaded = new List<long>();
+            parser.FlashVideoDetected += (s, url, length) => { streams.Add(new MemoryStream()); return streams.Last(); };
+            parser.FlashVideoDownloaded += (s, e) => downloaded.Add(e.ContentLength);
+            Action<bool, string, byte[]> send = (fromServer, text, body) =>
+            {
+                var data = Encoding.ASCII.GetBytes(text).Concat(body).ToArray();
+                parser.ReassemblePacket(Segment(fromServer, fromServer ? serverSequence : clientSequence, data), false);
+                if (fromServer)
+                {
+                    serverSequence += (uint)data.Length;
+                }
+                else
+                {
+                    clientSequence += (uint)data.Length;
+                }
+            };
+            var videos = new[] { new byte[100], new byte[80] };
+            videos[0][0] = 1;
+            videos[1][0] = 2;
+            foreach (var exchange in new[] { Tuple.Create("video/x-flv", videos[0]), Tuple.Create("text/html", new byte[50]), Tuple.Create("video/x-flv", videos[1]) })
+            {
+                send(false, "GET /clip HTTP/1.1\r\nHost: videos.example\r\n\r\n", new byte[0]);
+                send(true, string.Format("HTTP/1.1 200 OK\r\nContent-Type: {0}\r\nContent-Length: {1}\r\n\r\n", exchange.Item1, exchange.Item2.Length), exchange.Item2);
+            }
+
+            Assert.Equal(videos, streams.Select(w => w.ToArray()));
+            Assert.Equal(new long[] { 100, 80 }, downloaded);
         }
     }
 }

@@ -35,6 +35,15 @@ namespace Proxy.Tests
             Assert.Single(cache.History);
         }
 
+        [Fact]
+        public void LocationWithParenthesesIsReloadedWhole()
+        {
+            var folder = Path.Combine(TestEnv.Folder, "parentheses");
+            Capture(TestEnv.NewCache(folder), "http://a.example/clip(1).flv", 10);
+
+            Assert.Equal(new[] { "http://a.example/clip(1).flv" }, TestEnv.NewCache(folder).History.Single().ItemLocations);
+        }
+
         private class QueueContext : SynchronizationContext
         {
             public readonly List<Action> Posted = new List<Action>();

@@ -67,7 +67,7 @@ namespace Proxy
                 {
                     if (!string.IsNullOrEmpty(item))
                     {
-                        items.AppendFormat("{0}(", item);
+                        items.AppendFormat("{0} ", item);
                     }
                 }
 
@@ -77,12 +77,12 @@ namespace Proxy
             set
             {
                 this.ItemLocations.Clear();
-                var locations = value.Split(new char[] { '(' });
+                var locations = value.Split(new char[] { ' ' });
                 foreach (var location in locations)
                 {
                     if (!string.IsNullOrEmpty(location))
                     {
-                        this.itemLocations.Add(location.Replace("(", string.Empty));
+                        this.itemLocations.Add(location);
                     }
                 }
             }
@@ -260,7 +260,9 @@ namespace Proxy
 
             set
             {
+                this.previewImages.CollectionChanged -= this.previewImages_CollectionChanged;
                 this.previewImages = value;
+                this.previewImages.CollectionChanged += this.previewImages_CollectionChanged;
                 this.NotifyPropertyChanged("PreviewImages");
             }
         }
@@ -277,7 +279,7 @@ namespace Proxy
 
             set
             {
-                this.length = new TimeSpan(value.Hours, value.Minutes, value.Seconds);
+                this.length = new TimeSpan(value.Days, value.Hours, value.Minutes, value.Seconds);
                 this.NotifyPropertyChanged("Length");
             }
         }

@@ -28,7 +28,7 @@ namespace Proxy.Extension
                 try
                 {
                     tcpTable = Marshal.AllocHGlobal(tcpTableLength);
-                    if (IpHelper.GetExtendedTcpTable(tcpTable, ref tcpTableLength, true, 2, IpHelper.TcpTableType.OwnerPidAll, 0) == 0)
+                    if (IpHelper.GetExtendedTcpTable(tcpTable, ref tcpTableLength, sorted, 2, IpHelper.TcpTableType.OwnerPidAll, 0) == 0)
                     {
                         var table = (IpHelper.TcpTable)Marshal.PtrToStructure(tcpTable, typeof(IpHelper.TcpTable));
 

@@ -25,6 +25,7 @@ namespace TelmeLin.Proxy.Extension
             TcpPacket payload = (TcpPacket)packet.PayloadPacket;
             SourcePort = payload.SourcePort;
             DestinationPort = payload.DestinationPort;
+            Device = device;
         }
 
         public override bool Equals(object obj)

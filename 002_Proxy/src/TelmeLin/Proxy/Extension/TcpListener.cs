@@ -77,12 +77,18 @@ namespace TelmeLin.Proxy.Extension
                     {
                         if (pcapAddress.Addr != null && pcapAddress.Addr.ipAddress != null)
                         {
-                            LOCAL_ADDRESSES.Add(pcapAddress.Addr.ipAddress);
+                            lock (LOCAL_ADDRESSES)
+                            {
+                                LOCAL_ADDRESSES.Add(pcapAddress.Addr.ipAddress);
+                            }
                         }
 
                         if (pcapAddress.Broadaddr != null && pcapAddress.Broadaddr.ipAddress != null)
                         {
-                            LOCAL_ADDRESSES.Add(pcapAddress.Broadaddr.ipAddress);
+                            lock (LOCAL_ADDRESSES)
+                            {
+                                LOCAL_ADDRESSES.Add(pcapAddress.Broadaddr.ipAddress);
+                            }
                         }
                     }
 
@@ -190,7 +196,11 @@ namespace TelmeLin.Proxy.Extension
 
             TcpPacket tcpPacket = (TcpPacket)ipPacket.PayloadPacket;
 
-            bool isLocalDestination = LOCAL_ADDRESSES.Contains(ipPacket.SourceAddress);
+            bool isLocalDestination;
+            lock (LOCAL_ADDRESSES)
+            {
+                isLocalDestination = LOCAL_ADDRESSES.Contains(ipPacket.SourceAddress);
+            }
 
             TcpIpConnection conn = new TcpIpConnection(ipPacket, device);
             TcpParser tcpRecon = null;
