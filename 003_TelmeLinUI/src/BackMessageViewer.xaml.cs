@@ -297,7 +297,7 @@ namespace TelmeLin.UI
                 {
                     if (curButton.Tag != null)
                     {
-                        string curTag = (string)curButton.Tag;
+                        string curTag = ((string)curButton.Tag).ToLower();
                         if ((curTag != "decline") && (curTag != "cancel"))
                         {
                             curButton.IsEnabled = isEnabled;

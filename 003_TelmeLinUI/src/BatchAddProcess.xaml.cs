@@ -26,11 +26,11 @@ namespace TelmeLin.UI
         }
 
         /// <summary>
-        /// Lines are split on CRLF only, so a list with bare LF separators becomes one entry.
+        /// Lines are split on CRLF or a bare LF, so each line is one entry.
         /// </summary>
         public void DownloadBatchList(string batchUrls, string targetDir, VideoConversionProfile conversionProfile)
         {
-            string[] urlArray = batchUrls.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] urlArray = batchUrls.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             pbProgress.Maximum = urlArray.Length;
             pbProgress.Value = 0;
             TaskManager taskMgr = TaskManager.Instance;

@@ -10,7 +10,7 @@ namespace TelmeLin.UI
     /// <summary>
     /// Turns a flag into a width, for example to hide a column by giving it zero width.
     /// </summary>
-    [ValueConversion(typeof(bool), typeof(int))]
+    [ValueConversion(typeof(bool), typeof(double))]
     public class Bool2WidthConverter : MarkupExtension, IValueConverter
     {
         private static Logger logger = LogManager.GetCurrentClassLogger();
@@ -29,8 +29,8 @@ namespace TelmeLin.UI
             // The parameter must parse as an integer or Int32.Parse throws; with no parameter,
             // true gives 100.
             if (parameter != null)
-                return ((bool)value) ? Int32.Parse(parameter.ToString()) : 0;
-            return ((bool)value) ? 100 : 0;
+                return ((bool)value) ? (double)Int32.Parse(parameter.ToString()) : 0.0;
+            return ((bool)value) ? 100.0 : 0.0;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

@@ -25,10 +25,10 @@ namespace TelmeLin.UI
     public partial class BurnerPanel : UserControl
     {
         /// <summary>
-        /// Used with Regex.IsMatch, this pattern only needs one letter, digit or underscore
-        /// somewhere in the title, so other characters can still get through IsValid.
+        /// Used with Regex.IsMatch, this pattern takes a title made only of capital letters,
+        /// digits and underscores.
         /// </summary>
-        private const string DISCTITLE_REGEX = @"[0-9A-Z_]";
+        private const string DISCTITLE_REGEX = @"^[0-9A-Z_]+$";
         private static SolidColorBrush normalDVDSizeBrush = new SolidColorBrush(Color.FromRgb(106, 207, 54));
         private static SolidColorBrush oversizedDVDSizeBrush = new SolidColorBrush(Colors.Red);
         private static System.Windows.DragDropEffects dropEffect = System.Windows.DragDropEffects.Copy;
@@ -47,14 +47,17 @@ namespace TelmeLin.UI
 
             this.InitializeComponent();
 
-            // Any exception while binding devices or files is swallowed, so the panel can open
-            // with no devices listed; the count check below then leaves nothing selected.
+            // An exception while listing the devices is logged, so the panel can open with no
+            // devices listed; the count check below then leaves nothing selected.
+            this.lvFiles.ItemsSource = this.burnItems;
             try
             {
                 this.cbDevices.ItemsSource = BurningManager.Instance.BurningDevices;
-                this.lvFiles.ItemsSource = this.burnItems;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                logger.DebugException("Unable to list burning devices", ex);
+            }
 
             if (this.cbDevices.Items.Count > 0)
             {
@@ -75,9 +78,9 @@ namespace TelmeLin.UI
                 // unlocked again on every path.
                 LockForm();
 
-                // isDriveReady casts SelectedItem without a null check; it runs before IsValid,
-                // which is the check that tests for a selected device.
-                if (this.isDriveReady == false)
+                // isDriveReady reads the selected device, so it is asked only when one is selected;
+                // with none, IsValid refuses the burn.
+                if (cbDevices.SelectedItem != null && this.isDriveReady == false)
                 {
                     MessageBox.Show(LocExtension.GetString("InsertDVD"), LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
@@ -510,6 +513,7 @@ namespace TelmeLin.UI
                 fileprocess.StartInfo.FileName = "explorer.exe";
                 fileprocess.StartInfo.Arguments = @"/select,""" + fileItem.FileName + @"""";
                 fileprocess.Start();
+                fileprocess.Dispose();
 
             }
         }

@@ -14,8 +14,8 @@ namespace TelmeLin.UI
     public partial class DevMessagesWindow : Window
     {
         /// <summary>
-        /// A single window created lazily. Nothing here clears the field, so after that window is
-        /// closed, Instance keeps returning the same object.
+        /// A single window created lazily. The field is cleared when that window is closed, so
+        /// Instance then creates a new one.
         /// </summary>
         private static DevMessagesWindow instance;
 
@@ -31,6 +31,7 @@ namespace TelmeLin.UI
                 if (instance == null)
                 {
                     instance = new DevMessagesWindow();
+                    instance.Closed += (sender, e) => instance = null;
                 }
                 return instance;
             }

@@ -135,6 +135,7 @@ namespace TelmeLin.UI
             AudioBitrateColumnVisible = settings.AudioBitrateColumnVisible;
             WidthColumnVisible = settings.WidthColumnVisible;
             HeightColumnVisible = settings.HeightColumnVisible;
+            EtaColumnVisible = settings.EtaColumnVisible;
             SampleRateColumnVisible = settings.SampleRateColumnVisible;
         }
 
@@ -386,23 +387,16 @@ namespace TelmeLin.UI
         }
 
         /// <summary>
-        /// The cursor change is sent to the UI thread from a new thread. Dispatcher.Invoke blocks
-        /// its caller until the UI thread runs the delegate, so the calling thread never waits for
-        /// it.
+        /// The cursor change is queued on the UI thread. Dispatcher.BeginInvoke does not block its
+        /// caller, and the changes run in the order they were asked for.
         /// </summary>
         private void SetCursorSafe(Cursor cursor)
         {
             logger.Trace("SetCursorSafe");
-            ThreadStart t1;
-            t1 = delegate
+            this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() =>
             {
-                this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() =>
-                {
-                    this.Cursor = cursor;
-                }));
-            };
-            Thread t = new Thread(t1);
-            t.Start();
+                this.Cursor = cursor;
+            }));
         }
 
         /// <summary>

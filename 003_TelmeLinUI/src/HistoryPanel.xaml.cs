@@ -40,6 +40,11 @@ namespace TelmeLin.UI
 
         private ListCollectionView historyList;
 
+        /// <summary>
+        /// The collection that SetItems last attached historyItems_CollectionChanged to.
+        /// </summary>
+        private ObservableCollection<CacheItem> observedItems;
+
         public static readonly DependencyProperty ConversionProfileProperty = DependencyProperty.Register("ConversionProfile", typeof(VideoConversionProfile), typeof(HistoryPanel));
 
         private enum MessageStates
@@ -82,6 +87,9 @@ namespace TelmeLin.UI
         public void SetItems(ObservableCollection<CacheItem> historyItems)
         {
             logger.Trace("SetItems");
+            if (observedItems != null)
+                observedItems.CollectionChanged -= historyItems_CollectionChanged;
+            observedItems = historyItems;
             if (historyItems != null)
             {
                 // A new view is built over the supplied collection each time, so its sort and
@@ -103,9 +111,8 @@ namespace TelmeLin.UI
         private void InitWarningMessage(ObservableCollection<CacheItem> collection, NotifyCollectionChangedEventHandler handler)
         {
             UpdateWarningMessage(collection.Count);
-            // Each call adds another handler to the collection, so calling SetItems twice with the
-            // same collection runs the handler twice per change.
-            collection.CollectionChanged += (o, args) => { handler(o, args); };
+            // SetItems has taken the handler off the collection it attached it to before.
+            collection.CollectionChanged += handler;
         }
 
         private void UpdateWarningMessage(int itemsCount)
@@ -342,7 +349,8 @@ namespace TelmeLin.UI
 
                 bool saved = historyFilterSaved.IsChecked.HasValue && historyFilterSaved.IsChecked.Value;
                 var since = dpSince.SelectedDate;
-                var to = dpTo.SelectedDate;
+                // The end date counts to the end of that day.
+                var to = dpTo.SelectedDate?.AddDays(1).AddTicks(-1);
 
                 bool datePredicate = true;
                 if (since != null || to != null)

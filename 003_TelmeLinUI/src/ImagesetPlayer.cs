@@ -45,11 +45,16 @@ namespace TelmeLin.UI
 
             Source = new BitmapImage(new Uri(NOIMAGE_PATH, UriKind.RelativeOrAbsolute));
             InitAnimation();
+            // The timer runs only while the control is in a window.
+            Loaded += (sender, e) => animationTimer.Start();
+            Unloaded += (sender, e) => animationTimer.Stop();
         }
 
         private void ImageSet_Changed(object d, EventArgs e)
         {
-
+            // A new set starts from its first frame, with none of the old set's frames cached.
+            bitmaps = null;
+            currentFrameNumber = 0;
             // Deferred to the dispatcher so the frame is rebuilt on the UI thread after the change
             // has settled.
             Dispatcher.BeginInvoke(new Action(SetImage));
@@ -85,8 +90,8 @@ namespace TelmeLin.UI
         }
 
         /// <summary>
-        /// Decoded frames, cached by index. The array is sized once, from the first non-empty set,
-        /// and a later set does not resize it.
+        /// Decoded frames of the current set, cached by index. The array is sized from the set, and
+        /// sized again when the set grows.
         /// </summary>
         private BitmapImage[] bitmaps;
 
@@ -94,7 +99,7 @@ namespace TelmeLin.UI
         {
             // A null set counts as zero frames.
             int num = Imageset == null ? 0 : Imageset.Count;
-            if (bitmaps == null && num > 0)
+            if (num > 0 && (bitmaps == null || bitmaps.Length < num))
             {
                 bitmaps = new BitmapImage[num];
             }

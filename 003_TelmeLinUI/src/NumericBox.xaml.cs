@@ -61,9 +61,8 @@ namespace TelmeLin.UI
                         }
 
                         val = Int32.Parse(text);
-                        // In overwrite mode the limits are exclusive, so the limit values
-                        // themselves cannot be reached by overwriting.
-                        if (val > MinValue && val < MaxValue)
+                        // In overwrite mode the limits are inclusive, as when inserting.
+                        if (val >= MinValue && val <= MaxValue)
                         {
                             Text = text;
                             CaretIndex = index;

@@ -269,15 +269,19 @@ namespace TelmeLin.UI
         public void UpdatePanelData()
         {
             // Guards against overlapping runs: the timer, the button and the visibility handler
-            // can all call this. IsActive is set only through a dispatched SetState, so the IsBusy
+            // can all call this, the timer from a pool thread, so the check and the start are
+            // locked together. IsActive is set only through a dispatched SetState, so the IsBusy
             // check is what covers the gap before that lands.
-            if (!IsActive && !backgroundWorker.IsBusy)
+            lock (backgroundWorker)
             {
-                IsFirstTimeUpdated = true;
-                // SetState(true) is queued on the dispatcher; RunWorkerCompleted's SetState(false)
-                // is queued later, so the order stays active then idle.
-                SetState(true);
-                backgroundWorker.RunWorkerAsync();
+                if (!IsActive && !backgroundWorker.IsBusy)
+                {
+                    IsFirstTimeUpdated = true;
+                    // SetState(true) is queued on the dispatcher; RunWorkerCompleted's SetState(false)
+                    // is queued later, so the order stays active then idle.
+                    SetState(true);
+                    backgroundWorker.RunWorkerAsync();
+                }
             }
         }
         private void ParseRss(FeedDescription feed, XDocument infoXML, IList<FeedItemInfo> results, string preferedProfileIdentity, bool downloadImmediately)

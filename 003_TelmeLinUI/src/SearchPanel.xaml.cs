@@ -139,8 +139,8 @@ namespace TelmeLin.UI
 		void StopSearch()
 		{
 
-			// Only a thread in the Running state is aborted; otherwise only the UI state is reset.
-			if (this.videoSearchThread != null && this.videoSearchThread.ThreadState == ThreadState.Running)
+			// A search thread still alive, running or waiting, is aborted; the UI state is reset.
+			if (this.videoSearchThread != null && this.videoSearchThread.IsAlive)
 				this.videoSearchThread.Abort();
 
 			this.SetState(false);
@@ -301,6 +301,7 @@ namespace TelmeLin.UI
 			catch (Exception ex)
 			{
 				logger.DebugException("Search failed", ex);
+				LogManager.Instance.Add(new LogItem { Type = LogItemType.Error, Description = ex.Message, Occured = DateTime.Now, Exception = ex });
 			}
 			finally
 			{

@@ -41,7 +41,7 @@ namespace TelmeLin.UI
         public static Window GetParentWindow(this UserControl control)
         {
             var parent = control.Parent;
-            while (parent != null && parent.GetType().BaseType != typeof(Window))
+            while (parent != null && !(parent is Window))
             {
                 parent = LogicalTreeHelper.GetParent(parent);
             }

@@ -59,6 +59,7 @@ namespace TelmeLin.UI
         void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
 			logger.Trace("webClient_DownloadFileCompleted");
+            ((WebClient)sender).Dispose();
             var app = Application.Current as App;
             if (e.Error != null)
             {

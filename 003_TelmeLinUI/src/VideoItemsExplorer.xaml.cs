@@ -191,7 +191,13 @@ namespace TelmeLin.UI
                 }
 
                 // The list can be empty. The worker then only suspends and resumes the task
-                // manager.
+                // manager. A worker still queueing an earlier batch keeps it; this batch gets a
+                // new worker.
+                if (backgroundDownloadStarter.IsBusy)
+                {
+                    backgroundDownloadStarter = new BackgroundWorker();
+                    backgroundDownloadStarter.DoWork += new DoWorkEventHandler(backgroundDownloadStarted_DoWork);
+                }
                 backgroundDownloadStarter.RunWorkerAsync(autoDownloadStarters);
             }
             catch (Exception ex)
@@ -271,7 +277,9 @@ namespace TelmeLin.UI
             // A preferred conversion profile is applied only to silent downloads. Advanced
             // profiles are searched before simple ones, and a non-silent download passes no
             // profile.
-            if (!string.IsNullOrEmpty(movieToDownload.PreferedConversionProfileIdentity) && isSilent)
+            // The item is gone when the list was cleared or refilled before a queued download
+            // ran; the link is then downloaded without its preferred profile.
+            if (movieToDownload != null && !string.IsNullOrEmpty(movieToDownload.PreferedConversionProfileIdentity) && isSilent)
             {
                 vcp = ConversionProfileManager.Instance.AdvancedProfiles.FirstOrDefault(vConvPr => vConvPr.Identity == movieToDownload.PreferedConversionProfileIdentity) ??
                           ConversionProfileManager.Instance.SimpleProfiles.FirstOrDefault(vConvPr => vConvPr.Identity == movieToDownload.PreferedConversionProfileIdentity);

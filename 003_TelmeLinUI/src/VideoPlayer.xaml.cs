@@ -37,9 +37,9 @@ namespace TelmeLin.UI
                     videoUrl = value;
                     if (string.IsNullOrEmpty(videoUrl) == false)
                     {
-                        // The URL is inserted unescaped, so an ampersand in it would split into
-                        // extra player variables.
-                        AxFlash.FlashVars = string.Format("file={0}&autostart=true&allowfullscreen=true", videoUrl);
+                        // The URL is escaped, so an ampersand in it stays part of the file
+                        // variable.
+                        AxFlash.FlashVars = string.Format("file={0}&autostart=true&allowfullscreen=true", Uri.EscapeDataString(videoUrl));
                         // The player movie is loaded from the application's startup folder, not
                         // from the video URL.
                         AxFlash.Movie = System.Windows.Forms.Application.StartupPath + @"\player.swf";
@@ -122,6 +122,7 @@ namespace TelmeLin.UI
                 // sends control to the fallback check.
                 regKey = regKey.OpenSubKey(@"SOFTWARE\Classes\CLSID\" + CLSID + @"\InprocServer32");
                 regKey.GetValue(null);
+                regKey.Close();
 
                 return true;
             }
@@ -131,6 +132,7 @@ namespace TelmeLin.UI
                 regKey = regKey.OpenSubKey(@"TypeLib\" + CLSID);
                 if (regKey != null)
                 {
+                    regKey.Close();
                     return true;
                 }
                 else

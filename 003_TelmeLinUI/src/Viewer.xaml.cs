@@ -63,9 +63,8 @@ namespace TelmeLin.UI
                     videoUrl = value;
                     if (string.IsNullOrEmpty(videoUrl) == false)
                     {
-                        // Encoding.Default is the system ANSI code page although the page declares
-                        // UTF-8, so characters outside that code page may not survive.
-                        MemoryStream ms = new MemoryStream(Encoding.Default.GetBytes(HTML_PLAYER.Replace("{0}", videoUrl)));
+                        // The page is encoded as UTF-8, as it declares.
+                        MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(HTML_PLAYER.Replace("{0}", videoUrl)));
                         // A handler is added on every URL change, so after several changes
                         // browser_Navigated runs once per earlier assignment.
                         browser.Navigated += new NavigatedEventHandler(browser_Navigated);

@@ -1038,7 +1038,8 @@ namespace TelmeLin.UI
                 try
                 {
                     // With no feed selected, saving creates a new feed from the form. SaveFeed
-                    // runs before Add, so a validation failure leaves nothing added.
+                    // runs before Add, so a validation failure leaves nothing added; the feeds are
+                    // saved again once the new one is in the list.
                     if (lbFeeds.Items.Count == 0 || lbFeeds.SelectedItem == null)
                     {
                         string identity = cbFeedOutputFormat.Items.Count > 0 ? ((VideoConversionProfile)cbFeedOutputFormat.Items[0]).Identity : null;
@@ -1051,6 +1052,7 @@ namespace TelmeLin.UI
 
                         SaveFeed(feed);
                         feeds.Add(feed);
+                        FeedsManager.Instance.Save();
 
                         lbFeeds.SelectedIndex = lbFeeds.Items.Count - 1;
                     }
@@ -1100,7 +1102,14 @@ namespace TelmeLin.UI
                 {
                     if (MessageBox.Show(LocExtension.GetString("NotSavedWarning"), LocExtension.GetString("ApplicationName"), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                     {
-                        SaveFeed(((FeedDescription)e.RemovedItems[0]));
+                        try
+                        {
+                            SaveFeed(((FeedDescription)e.RemovedItems[0]));
+                        }
+                        catch (TelmeLinException ex)
+                        {
+                            MessageBox.Show(ex.Message, LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                        }
                     }
                 }
             }
@@ -1482,9 +1491,9 @@ namespace TelmeLin.UI
             ListBox senderListBox = (ListBox)sender;
             VideoConversionProfile result = e.Data.GetData(typeof(VideoConversionProfile)) as VideoConversionProfile;
             IList resultItems = (IList)senderListBox.ItemsSource;
-            // Duplicates are ignored. Dropping on an item inserts before it; dropping on empty
-            // space appends.
-            if (!resultItems.Contains(result))
+            // Data that is not a profile and duplicates are ignored. Dropping on an item inserts
+            // before it; dropping on empty space appends.
+            if (result != null && !resultItems.Contains(result))
             {
                 Point dropPoint = e.GetPosition(senderListBox);
                 object resultData = GetDataFromListBox(senderListBox, dropPoint);

@@ -38,8 +38,11 @@ namespace TelmeLin.UI
                     collection.CollectionChanged -= collection_CollectionChanged;
                 }
                 this.collection = value;
-                collection.Filter = new Predicate<object>(this.Filter);
-                collection.CollectionChanged += collection_CollectionChanged;
+                if (collection != null)
+                {
+                    collection.Filter = new Predicate<object>(this.Filter);
+                    collection.CollectionChanged += collection_CollectionChanged;
+                }
                 FillPageCollection();
             }
         }
@@ -80,8 +83,13 @@ namespace TelmeLin.UI
             }
             spPages.Children.Clear();
 
-            if (Page > this.PageCount)
+            // A page past the last one goes back to the first; Page's setter then builds the
+            // buttons.
+            if (Page >= this.PageCount && Page > 0)
+            {
                 Page = 0;
+                return;
+            }
             // An arrow that has nothing to move to is hidden, and its column shrinks to 0 so the
             // numbers stay centered.
             btnFirst.Visibility = Page > 0 ? Visibility.Visible : Visibility.Hidden;
@@ -269,8 +277,8 @@ namespace TelmeLin.UI
             {
                 // The current page's button is highlighted grey and all others are white.
                 if (value != null && value is int && ((int)value) == Pager.Page)
-                    return System.Drawing.Brushes.LightGray;
-                return System.Drawing.Brushes.White;
+                    return System.Windows.Media.Brushes.LightGray;
+                return System.Windows.Media.Brushes.White;
             }
 
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

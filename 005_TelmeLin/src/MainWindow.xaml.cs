@@ -356,18 +356,7 @@ namespace TelmeLin
             var window = DevMessagesWindow.Instance;
             window.MessagesURL = BroadcastClient.Instance.MessagesURL;
             window.NotificationsURL = BroadcastClient.Instance.NotificationsURL;
-            window.Closing -= DevMessagesWindow_Closing;
-            window.Closing += DevMessagesWindow_Closing;
             window.Show();
-        }
-
-        /// <summary>
-        /// The messages window is a single instance, so it is hidden rather than closed until exit.
-        /// </summary>
-        private void DevMessagesWindow_Closing(object sender, CancelEventArgs e)
-        {
-            e.Cancel = !exiting;
-            ((Window)sender).Hide();
         }
     }
 }

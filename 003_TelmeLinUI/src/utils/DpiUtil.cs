@@ -27,7 +27,8 @@ namespace TelmeLin.UI.utils
         }
 
         /// <summary>
-        /// A factor of 0 means it has not been computed yet. The first call computes and caches it.
+        /// A factor of 0 means it has not been computed yet. The first call computes and caches it;
+        /// while it cannot be computed, the size is returned as given (96 DPI).
         /// Example: at 144 DPI the factor is 1.5, so 150 becomes 100.
         /// </summary>
         public static double GetDpiRelatedWidht(double width)
@@ -35,7 +36,7 @@ namespace TelmeLin.UI.utils
             if (_thisDpiWidthFactor.Equals(0))
                 CalculateDpiFactors();
 
-            return width/_thisDpiWidthFactor;
+            return _thisDpiWidthFactor.Equals(0) ? width : width/_thisDpiWidthFactor;
         }
 
         /// <summary>
@@ -48,7 +49,7 @@ namespace TelmeLin.UI.utils
             if (_thisDpiHeightFactor.Equals(0))
                 CalculateDpiFactors();
 
-            return height / _thisDpiHeightFactor;
+            return _thisDpiHeightFactor.Equals(0) ? height : height / _thisDpiHeightFactor;
         }
     }
 }
