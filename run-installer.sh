@@ -8,12 +8,12 @@ root=$(cd "$(dirname "$0")" && pwd)
 dir=${TELMELIN_INSTALLER_DIR:-/tmp/telmelin-installer}
 out=bin/Debug/net48
 stubs=$root/stubs/Installer
-[ -f "$root/001_ExtensionInstaller/$out/ExtensionInstaller.exe" ] || dotnet build -nologo -v q "$root/001_ExtensionInstaller/ExtensionInstaller.csproj" >&2
+[ -f "$root/ExtensionInstaller/$out/ExtensionInstaller.exe" ] || dotnet build -nologo -v q "$root/ExtensionInstaller/ExtensionInstaller.csproj" >&2
 for n in regsvr32 regasm chrome; do
     [ -f "$stubs/$n/$out/$n.exe" ] || dotnet build -nologo -v q "$stubs/$n/$n.csproj" >&2
 done
 [ -d "$dir" ] || { mkdir -p "$dir"; cp -r "$stubs/payload/." "$dir/"; }
-cp "$root/001_ExtensionInstaller/$out/"*.{exe,dll,config} "$dir/"
+cp "$root/ExtensionInstaller/$out/"*.{exe,dll,config} "$dir/"
 # regsvr32 and chrome are found through PATH, which needs a file without .exe: a wrapper runs mono.
 mkdir -p "$dir/standins"
 for n in regsvr32 chrome; do
