@@ -227,9 +227,8 @@ namespace ExtensionInstaller
             var extensionKey = extensionsRootKey.OpenSubKey(CHROME_ADDON_ID, true);
             if (extensionKey == null)
             {
-                // The key is created from the machine root with the full path. The id in this
-                // literal must equal CHROME_ADDON_ID.
-                extensionKey = key.CreateSubKey(@"Software\Google\Chrome\Extensions\eoccbpoodnckjdnackiffhjfkogfhnhh");
+                // The key is created from the machine root with the full path.
+                extensionKey = key.CreateSubKey(@"Software\Google\Chrome\Extensions\" + CHROME_ADDON_ID);
             }
             // The path points into the startup folder, so Chrome.crx must stay there after
             // install.
@@ -280,10 +279,10 @@ namespace ExtensionInstaller
             ReportProgressState("Installing Chrome.crx");
             var key = Registry.LocalMachine;
             if (key != null)
-            key.DeleteSubKey(@"Software\Google\Chrome\Extensions\eoccbpoodnckjdnackiffhjfkogfhnhh", false);
+                key.DeleteSubKey(@"Software\Google\Chrome\Extensions\" + CHROME_ADDON_ID, false);
             var extensionsFolder =
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                             @"Google\Chrome\User Data\Default\Extensions\eoccbpoodnckjdnackiffhjfkogfhnhh");
+                             @"Google\Chrome\User Data\Default\Extensions\" + CHROME_ADDON_ID);
             if (Directory.Exists(extensionsFolder))
             {
                 // Delete errors are ignored, for example for files still in use, so uninstall
@@ -398,8 +397,6 @@ namespace ExtensionInstaller
         private void UninstallIE()
         {
             InitNewProcess(10);
-            // Unused. FindFile uses the same folder on its own.
-            string currentPath = Application.StartupPath;
             
             //Find dll paths
             ReportProgressState("Finding Microsoft.mshtml.dll");
