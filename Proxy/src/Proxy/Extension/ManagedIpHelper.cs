@@ -3,6 +3,7 @@ namespace Proxy.Extension
     using System;
     using System.Collections.Generic;
     using System.Net.NetworkInformation;
+    using System.Net.Sockets;
     using System.Runtime.InteropServices;
 
     using Proxy;
@@ -23,12 +24,12 @@ namespace Proxy.Extension
             IntPtr tcpTable = IntPtr.Zero;
             int tcpTableLength = 0;
 
-            if (IpHelper.GetExtendedTcpTable(tcpTable, ref tcpTableLength, sorted, 2, IpHelper.TcpTableType.OwnerPidAll, 0) != 0)
+            if (IpHelper.GetExtendedTcpTable(tcpTable, ref tcpTableLength, sorted, (int)AddressFamily.InterNetwork, IpHelper.TcpTableType.OwnerPidAll, 0) != 0)
             {
                 try
                 {
                     tcpTable = Marshal.AllocHGlobal(tcpTableLength);
-                    if (IpHelper.GetExtendedTcpTable(tcpTable, ref tcpTableLength, sorted, 2, IpHelper.TcpTableType.OwnerPidAll, 0) == 0)
+                    if (IpHelper.GetExtendedTcpTable(tcpTable, ref tcpTableLength, sorted, (int)AddressFamily.InterNetwork, IpHelper.TcpTableType.OwnerPidAll, 0) == 0)
                     {
                         var table = (IpHelper.TcpTable)Marshal.PtrToStructure(tcpTable, typeof(IpHelper.TcpTable));
 

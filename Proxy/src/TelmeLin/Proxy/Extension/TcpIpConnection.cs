@@ -36,8 +36,7 @@ namespace TelmeLin.Proxy.Extension
             }
 
             var con = (TcpIpConnection)obj;
-            bool retVal = (con.SourceIp.Equals(SourceIp) && con.SourcePort == SourcePort && con.DestinationIp.Equals(DestinationIp) && con.DestinationPort == DestinationPort) || (con.SourceIp.Equals(DestinationIp) && con.SourcePort == DestinationPort && con.DestinationIp.Equals(SourceIp) && con.DestinationPort == SourcePort);
-            return retVal;
+            return (con.SourceIp.Equals(SourceIp) && con.SourcePort == SourcePort && con.DestinationIp.Equals(DestinationIp) && con.DestinationPort == DestinationPort) || (con.SourceIp.Equals(DestinationIp) && con.SourcePort == DestinationPort && con.DestinationIp.Equals(SourceIp) && con.DestinationPort == SourcePort);
         }
 
         public override int GetHashCode()

@@ -290,7 +290,7 @@ namespace TelmeLin.Proxy.Extension
                 }
             }
 
-            this.ReassembleTcp(tcpPacket.SequenceNumber, (ulong)tcpPacket.PayloadData.Length, tcpPacket.PayloadData, (ulong)tcpPacket.PayloadData.Length, tcpPacket.Synchronize, ipPacket.SourceAddress.Address, ipPacket.DestinationAddress.Address, (uint)tcpPacket.SourcePort, (uint)tcpPacket.DestinationPort, isTransferCompleted);
+            this.ReassembleTcp(tcpPacket.SequenceNumber, (ulong)tcpPacket.PayloadData.Length, tcpPacket.PayloadData, (ulong)tcpPacket.PayloadData.Length, tcpPacket.Synchronize, ipPacket.SourceAddress.Address, ipPacket.DestinationAddress.Address, tcpPacket.SourcePort, tcpPacket.DestinationPort, isTransferCompleted);
         }
         #endregion
 
@@ -337,7 +337,7 @@ namespace TelmeLin.Proxy.Extension
             }
 
             int dataOffset = 0;
-            this.httpProtocolStartDetected = isRequest ? true : isResponse;
+            this.httpProtocolStartDetected = isRequest || isResponse;
             if (this.httpProtocolStartDetected)
             {
                 // parse http headers
