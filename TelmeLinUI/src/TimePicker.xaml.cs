@@ -40,7 +40,7 @@ namespace TelmeLin.UI
             {
                 if (value != null)
                 {
-                    TimeSpan val = ((TimeSpan?)value).Value;
+                    TimeSpan val = value.Value;
                     txtHours.Text = val.Hours.ToString("0#");
                     txtMins.Text = val.Minutes.ToString("0#");
                 }

@@ -307,49 +307,48 @@ namespace TelmeLin.UI
             logger.Trace("FillScheduleSettings");
             ApplicationSettings settings = ApplicationSettings.Instance;
 
-            // GetValueOrDefault already yields false for null, so an indeterminate checkbox always
-            // counts as unchecked.
-            settings.EnableDownloadScheduler = (chkEnableDownloadScheduler.IsChecked.GetValueOrDefault() && chkEnableDownloadScheduler.IsChecked.HasValue);
+            // An indeterminate (null) checkbox counts as unchecked.
+            settings.EnableDownloadScheduler = chkEnableDownloadScheduler.IsChecked == true;
             // Throws if cbSchedulerType has no selection. The XAML preselects the first item, so
             // only a stored value outside 0 and 1 can clear it.
             settings.SchedulerType = (SchedulerTypes)int.Parse(cbSchedulerType.SelectedValue.ToString());
             
-            settings.DownloadOnWeekdays = (chkScheduleWeekDays.IsChecked.GetValueOrDefault() && chkScheduleWeekDays.IsChecked.HasValue);
+            settings.DownloadOnWeekdays = chkScheduleWeekDays.IsChecked == true;
 
             settings.ScheduledWeekdaysDownloadsFrom = tpSchedulerWeekdaysFrom.Value;
             settings.ScheduledWeekdaysDownloadsTo = tpSchedulerWeekdaysTo.Value;
 
-            settings.DownloadOnWeekends = (chkScheduleWeekEnds.IsChecked.GetValueOrDefault() && chkScheduleWeekEnds.IsChecked.HasValue);
+            settings.DownloadOnWeekends = chkScheduleWeekEnds.IsChecked == true;
 
             settings.ScheduledWeekendsDownloadsFrom = tpSchedulerWeekendsFrom.Value;
             settings.ScheduledWeekendsDownloadsTo = tpSchedulerWeekendsTo.Value;
 
-            settings.DownloadWhenPCIdle = (chkSchedulePCIdle.IsChecked.GetValueOrDefault() && chkSchedulePCIdle.IsChecked.HasValue);
+            settings.DownloadWhenPCIdle = chkSchedulePCIdle.IsChecked == true;
             settings.DownloadWhenPCIdleDelay = !string.IsNullOrEmpty(txtSchedulePCIdle.Text) ? (int?)int.Parse(txtSchedulePCIdle.Text) : null;
-            settings.DownloadWhenACPluggedIn = (chkScheduleACPower.IsChecked.GetValueOrDefault() && chkScheduleACPower.IsChecked.HasValue);
+            settings.DownloadWhenACPluggedIn = chkScheduleACPower.IsChecked == true;
 
-            settings.EnableConversionScheduler = (chkEnableConversionScheduler.IsChecked.GetValueOrDefault() && chkEnableConversionScheduler.IsChecked.HasValue);
+            settings.EnableConversionScheduler = chkEnableConversionScheduler.IsChecked == true;
 
-            settings.ConversionOnWeekdays = (chkScheduleConversionWeekDays.IsChecked.GetValueOrDefault() && chkScheduleConversionWeekDays.IsChecked.HasValue);
+            settings.ConversionOnWeekdays = chkScheduleConversionWeekDays.IsChecked == true;
 
             settings.ScheduledWeekdaysConversionFrom = tpSchedulerConversionWeekdaysFrom.Value;
             settings.ScheduledWeekdaysConversionTo = tpSchedulerConversionWeekdaysTo.Value;
 
-            settings.ConversionOnWeekends = (chkScheduleConversionWeekEnds.IsChecked.GetValueOrDefault() && chkScheduleConversionWeekEnds.IsChecked.HasValue);
+            settings.ConversionOnWeekends = chkScheduleConversionWeekEnds.IsChecked == true;
 
             settings.ScheduledWeekendsConversionFrom = tpSchedulerConversionWeekendsFrom.Value;
             settings.ScheduledWeekendsConversionTo = tpSchedulerConversionWeekendsTo.Value;
 
-            settings.ConversionWhenPCIdle = (chkScheduleConversionPCIdle.IsChecked.GetValueOrDefault() && chkScheduleConversionPCIdle.IsChecked.HasValue);
+            settings.ConversionWhenPCIdle = chkScheduleConversionPCIdle.IsChecked == true;
             settings.ConversionWhenPCIdleDelay = !string.IsNullOrEmpty(txtScheduleConversionPCIdle.Text) ? (int?)int.Parse(txtScheduleConversionPCIdle.Text) : null;
-            settings.ConversionWhenACPluggedIn = (chkScheduleConversionACPower.IsChecked.GetValueOrDefault() && chkScheduleConversionACPower.IsChecked.HasValue);
+            settings.ConversionWhenACPluggedIn = chkScheduleConversionACPower.IsChecked == true;
 
-            settings.ShutdownWhenSchedulerFinished = (chkScheduleShutdownWhenFinished.IsChecked.GetValueOrDefault() && chkScheduleShutdownWhenFinished.IsChecked.HasValue);
+            settings.ShutdownWhenSchedulerFinished = chkScheduleShutdownWhenFinished.IsChecked == true;
 
             settings.ShutdownWhenSchedulerFinishedFrom = tpScheduleShutdownWhenFinishedFrom.Value;
             settings.ShutdownWhenSchedulerFinishedTo = tpScheduleShutdownWhenFinishedTo.Value;
 
-            settings.RunProgramWhenSchedulerFinished = (chkScheduleRunWhenFinished.IsChecked.GetValueOrDefault() && chkScheduleRunWhenFinished.IsChecked.HasValue);
+            settings.RunProgramWhenSchedulerFinished = chkScheduleRunWhenFinished.IsChecked == true;
             settings.ProgramWhenSchedulerFinished = fbSchedulerRunFileLocation.Value;
         }
 
@@ -473,7 +472,7 @@ namespace TelmeLin.UI
                 // throw, which is reported as the generic save error.
                 settings.FeedsUpdateRegularity = int.Parse((string)cboFeedsUpdateRegularity.SelectedValue);
 
-                settings.RunOnLoad = (chkRunOnLoad.IsChecked.GetValueOrDefault() && chkRunOnLoad.IsChecked.HasValue);
+                settings.RunOnLoad = chkRunOnLoad.IsChecked == true;
 
                 // The manager list is rebuilt as the user profiles followed by the default
                 // profiles, which undoes the filtering done in InitProfiles.
@@ -488,7 +487,7 @@ namespace TelmeLin.UI
                 int? maxConcurentConversions;
                 // An empty box falls back to 1, and any other text must parse. Allowed values are
                 // 1 through 5, and for example 6 raises the InvalidSettingsValue message.
-                maxConcurentConversions = string.IsNullOrEmpty(txtConcurentConversions.Text) ? DEFAULT_CONCURENT_CONVERSIONS : (int?)int.Parse(txtConcurentConversions.Text);
+                maxConcurentConversions = string.IsNullOrEmpty(txtConcurentConversions.Text) ? DEFAULT_CONCURENT_CONVERSIONS : int.Parse(txtConcurentConversions.Text);
                 if (maxConcurentConversions < MIN_CONCURENT_CONVERSIONS || maxConcurentConversions > MAX_CONCURENT_CONVERSIONS)
                 {
                     throw new TelmeLinException(string.Format(LocExtension.GetString("InvalidSettingsValue"), LocExtension.GetString("ConcurrentConversionsAmount"), MIN_CONCURENT_CONVERSIONS, MAX_CONCURENT_CONVERSIONS));
@@ -515,21 +514,19 @@ namespace TelmeLin.UI
                     settings.MaxDownloadSpeedLimit = 0;
                 }
 
-                settings.DownloadURLImmediately = (chkDownloadURLImmediately.IsChecked.GetValueOrDefault() && chkDownloadURLImmediately.IsChecked.HasValue);
-                settings.ShowSaveConfirmation = (chkShowSaveConfirmation.IsChecked.GetValueOrDefault() && chkShowSaveConfirmation.IsChecked.HasValue);
+                settings.DownloadURLImmediately = chkDownloadURLImmediately.IsChecked == true;
+                settings.ShowSaveConfirmation = chkShowSaveConfirmation.IsChecked == true;
 
                 settings.DefaultCloseAction = (ApplicationSettings.CloseActions)cbCloseButtonSettings.SelectedIndex;
-                settings.ProvideUsageInformation = (chkMonitorActivity.IsChecked.GetValueOrDefault() && chkMonitorActivity.IsChecked.HasValue);
-                settings.ClearFinishedDownloadsOnRestart = (chkClearFinishedOnRestart.IsChecked.GetValueOrDefault() && chkClearFinishedOnRestart.IsChecked.HasValue);
+                settings.ProvideUsageInformation = chkMonitorActivity.IsChecked == true;
+                settings.ClearFinishedDownloadsOnRestart = chkClearFinishedOnRestart.IsChecked == true;
 
-                // Keeps the value before the change, not a change flag, so it can be compared
-                // after the assignment.
-                bool historyCatcherChanged = settings.EnableHistoryCatcher;
+                bool oldEnableHistoryCatcher = settings.EnableHistoryCatcher;
                 if (FunctionalityManagementCore.Instance.CheckAvailability(FunctionalityManagementCore.LimitedFunctions.FlvCatcherIntegration, false, null))
                 {
-                    settings.EnableHistoryCatcher = (chkHistoryCatcher.IsChecked.GetValueOrDefault() && chkHistoryCatcher.IsChecked.HasValue);
+                    settings.EnableHistoryCatcher = chkHistoryCatcher.IsChecked == true;
                 }
-                if (historyCatcherChanged != settings.EnableHistoryCatcher && HistoryCatcherSettingsChanged != null)
+                if (oldEnableHistoryCatcher != settings.EnableHistoryCatcher && HistoryCatcherSettingsChanged != null)
                 {
                     HistoryCatcherSettingsChanged.Invoke(this, new EventArgs());
                 }
@@ -555,18 +552,18 @@ namespace TelmeLin.UI
                 {
                     throw new TelmeLinException("InvalidMaxCacheFolderSize");
                 }
-                settings.RestoreDefaultPosition = (chkRestorePosition.IsChecked.GetValueOrDefault() && chkRestorePosition.IsChecked.HasValue);
-                settings.DeletionConfirmation = (chkDeleteConfirmation.IsChecked.GetValueOrDefault() && chkDeleteConfirmation.IsChecked.HasValue);
+                settings.RestoreDefaultPosition = chkRestorePosition.IsChecked == true;
+                settings.DeletionConfirmation = chkDeleteConfirmation.IsChecked == true;
 
-                settings.IntegrateMenuFavoritesOnly = (rbIntegrateMenuFavorites.IsChecked.GetValueOrDefault() && rbIntegrateMenuFavorites.IsChecked.HasValue);
+                settings.IntegrateMenuFavoritesOnly = rbIntegrateMenuFavorites.IsChecked == true;
 
                 settings.PlaySoundDownloadCompletion = PlaySoundDownloadCompletion;
                 settings.PlaySoundError = PlaySoundError;
-                settings.UsePlaySoundDownloadCompletion = (chkPlaySoundDownloadCompletion.IsChecked.GetValueOrDefault() && chkPlaySoundDownloadCompletion.IsChecked.HasValue);
-                settings.ShowNotificationDownloadCompletion = (chkShowNotificationDownloadCompletion.IsChecked.GetValueOrDefault() && chkShowNotificationDownloadCompletion.IsChecked.HasValue);
-                settings.UsePlaySoundError = (chkPlaySoundError.IsChecked.GetValueOrDefault() && chkPlaySoundError.IsChecked.HasValue);
-                settings.ShowNotificationError = (chkShowNotificationError.IsChecked.GetValueOrDefault() && chkShowNotificationError.IsChecked.HasValue);
-                settings.ShowNotificationNewRSSDownloads = (chkShowNotificationNewRSSDownloads.IsChecked.GetValueOrDefault() && chkShowNotificationNewRSSDownloads.IsChecked.HasValue);
+                settings.UsePlaySoundDownloadCompletion = chkPlaySoundDownloadCompletion.IsChecked == true;
+                settings.ShowNotificationDownloadCompletion = chkShowNotificationDownloadCompletion.IsChecked == true;
+                settings.UsePlaySoundError = chkPlaySoundError.IsChecked == true;
+                settings.ShowNotificationError = chkShowNotificationError.IsChecked == true;
+                settings.ShowNotificationNewRSSDownloads = chkShowNotificationNewRSSDownloads.IsChecked == true;
 
                 // Applied to the running TaskManager straight away, not only at the next start.
                 TaskManager.Instance.PersisCompletedTasks = !settings.ClearFinishedDownloadsOnRestart;
@@ -1122,7 +1119,7 @@ namespace TelmeLin.UI
                 txtFeedURL.Text = (feed.Location != null) ? feed.Location.URL : null;
                 dpRssDownloadSince.SelectedDate = feed.DownloadSince;
 
-                VideoConversionProfile converterOptions = null;
+                VideoConversionProfile outputProfile = null;
                 if (!string.IsNullOrEmpty(feed.ConversionProfileIdentity))
                 {
                     ConversionProfileManager conversionProfileManager = ConversionProfileManager.Instance;
@@ -1130,29 +1127,29 @@ namespace TelmeLin.UI
                     // The lists are searched in the order Simple, Advanced, Favorites, and the
                     // type combo is set to the first list that holds the identity. Changing the
                     // index swaps cbFeedOutputFormat's items before the selection below.
-                    converterOptions = conversionProfileManager.SimpleProfiles.FirstOrDefault(vcp => vcp.Identity == feed.ConversionProfileIdentity);
-                    if (converterOptions != null)
+                    outputProfile = conversionProfileManager.SimpleProfiles.FirstOrDefault(vcp => vcp.Identity == feed.ConversionProfileIdentity);
+                    if (outputProfile != null)
                     {
                         cbFeedOutputType.SelectedIndex = 0;
                     }
                     else
                     {
-                        converterOptions = conversionProfileManager.AdvancedProfiles.FirstOrDefault(vcp => vcp.Identity == feed.ConversionProfileIdentity);
-                        if (converterOptions != null)
+                        outputProfile = conversionProfileManager.AdvancedProfiles.FirstOrDefault(vcp => vcp.Identity == feed.ConversionProfileIdentity);
+                        if (outputProfile != null)
                         {
                             cbFeedOutputType.SelectedIndex = 1;
                         }
                         else
                         {
-                            converterOptions = conversionProfileManager.FavoritesProfiles.FirstOrDefault(vcp => vcp.Identity == feed.ConversionProfileIdentity);
-                            if (converterOptions != null)
+                            outputProfile = conversionProfileManager.FavoritesProfiles.FirstOrDefault(vcp => vcp.Identity == feed.ConversionProfileIdentity);
+                            if (outputProfile != null)
                             {
                                 cbFeedOutputType.SelectedIndex = 2;
                             }
                         }
                     }
                 }
-                cbFeedOutputFormat.SelectedItem = converterOptions;
+                cbFeedOutputFormat.SelectedItem = outputProfile;
 
                 chkAutoDownloadFeed.IsChecked = feed.AutoDownload;
             }
@@ -1167,7 +1164,7 @@ namespace TelmeLin.UI
                     feed.Location != null && feed.Location.URL == txtFeedURL.Text &&
                     feed.DownloadSince == dpRssDownloadSince.SelectedDate &&
                     feed.ConversionProfileIdentity == FeedOutputProfileIdentity &&
-                    feed.AutoDownload == (chkAutoDownloadFeed.IsChecked.GetValueOrDefault() && chkAutoDownloadFeed.IsChecked.HasValue);
+                    feed.AutoDownload == (chkAutoDownloadFeed.IsChecked == true);
         }
 
         private string FeedOutputProfileIdentity
@@ -1251,7 +1248,7 @@ namespace TelmeLin.UI
                 }
                 
                 feed.ConversionProfileIdentity = ((VideoConversionProfile)cbFeedOutputFormat.SelectedItem).Identity;
-                feed.AutoDownload = (chkAutoDownloadFeed.IsChecked.GetValueOrDefault() && chkAutoDownloadFeed.IsChecked.HasValue);
+                feed.AutoDownload = chkAutoDownloadFeed.IsChecked == true;
 
                 if (feed.AutoDownload && String.IsNullOrEmpty(fbFeedFileLocation.Value))
                 {
@@ -1323,7 +1320,7 @@ namespace TelmeLin.UI
             // Tests the values as they are typed, without saving them. A port that is not a number
             // leaves ProxyPort at its default.
             HttpFtpProtocolParametersSettingsProxy proxyParams = new HttpFtpProtocolParametersSettingsProxy();
-            proxyParams.UseProxy = (chkUseProxy.IsChecked.GetValueOrDefault() && chkUseProxy.IsChecked.HasValue);
+            proxyParams.UseProxy = chkUseProxy.IsChecked == true;
             proxyParams.ProxyAddress = txtHttpProxy.Text;
             int port;
             if (int.TryParse(txtPort.Text, out port))
@@ -1603,14 +1600,14 @@ namespace TelmeLin.UI
         private void ChangeConversionProfiles(string profileListName)
         {
             IList<VideoConversionProfile> profileList = null;
-            VideoConversionProfile profileSelectedIndex = null;
+            VideoConversionProfile preselectedProfile = null;
             switch (profileListName)
             {
                 case "Simple":
                     profileList = ConversionProfileManager.Instance.SimpleProfiles;
                     // Simple lists preselect the profile with identity "VideoFHD" when it exists.
                     // The other lists fall back to their first item.
-                    profileSelectedIndex = ConversionProfileManager.Instance.SimpleProfiles.FirstOrDefault(vcp => vcp.Identity == "VideoFHD");
+                    preselectedProfile = ConversionProfileManager.Instance.SimpleProfiles.FirstOrDefault(vcp => vcp.Identity == FeedsManager.DefaultConversionProfileIdentity);
                     break;
                 case "Advanced":
                     profileList = ConversionProfileManager.Instance.AdvancedProfiles;
@@ -1625,9 +1622,9 @@ namespace TelmeLin.UI
             if (cbFeedOutputFormat != null)
             {
                 cbFeedOutputFormat.ItemsSource = profileList;
-                if (profileSelectedIndex != null)
+                if (preselectedProfile != null)
                 {
-                    cbFeedOutputFormat.SelectedItem = profileSelectedIndex;
+                    cbFeedOutputFormat.SelectedItem = preselectedProfile;
                 }
                 else if (profileList.Count > 0)
                 {
