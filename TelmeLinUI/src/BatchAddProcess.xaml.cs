@@ -80,7 +80,6 @@ namespace TelmeLin.UI
         {
             string[] urlArray = batchUrls.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             pbProgress.Maximum = urlArray.Length;
-            pbProgress.Maximum = urlArray.Length;
             // Starts at 1 so the first status reads "1 of N" before any part has been processed.
             pbProgress.Value = 1;
             processInfo.Text = string.Format(LocExtension.GetString("BatchProcessState"), pbProgress.Value, urlArray.Length);

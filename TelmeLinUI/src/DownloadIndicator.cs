@@ -50,7 +50,7 @@ namespace TelmeLin.UI
             LinearGradientBrush progressBarBrush = new LinearGradientBrush(SystemColors.GradientActiveCaptionColor, SystemColors.ActiveCaptionColor, new Point(0, 0), new Point(0, 1));
 
             // Frame first, then bar, so the bar is painted over the white frame fill.
-            context.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(255, 255, 255)), new Pen(new SolidColorBrush(Color.FromRgb(0, 0, 0)), 1), backgroundRect, 2, 2);
+            context.DrawRoundedRectangle(new SolidColorBrush(Colors.White), new Pen(new SolidColorBrush(Colors.Black), 1), backgroundRect, 2, 2);
             context.DrawRectangle(progressBarBrush, null, progressRect);
             // The context must be closed before rendering or the drawing is not committed to the
             // visual.

@@ -443,8 +443,7 @@ namespace TelmeLin.UI
                 if (downloadHandler != null)
                 {
                     location.ProtocolProviderType = downloadHandler.Type.AssemblyQualifiedName;
-                    Type p = downloadHandler.Type;
-                    var downloader = (BaseVideoDownloader)Activator.CreateInstance(p);
+                    var downloader = (BaseVideoDownloader)Activator.CreateInstance(downloadHandler.Type);
 
                     try
                     {
@@ -481,7 +480,7 @@ namespace TelmeLin.UI
                         // The save dialog appears only when both the global ShowSaveConfirmation
                         // setting and the caller's showDialog are true. conversionProfile must be
                         // non-null here, because its FileFormat and FileLocation are read.
-                        string fileName = GetNewFileName(ApplicationSettings.Instance.ShowSaveConfirmation ? actualParameters.showDialog : false,
+                        string fileName = GetNewFileName(ApplicationSettings.Instance.ShowSaveConfirmation && actualParameters.showDialog,
                             title.FormatFileName(), downloader.DefaultVideoExtension, actualParameters.targetPath,
                             actualParameters.conversionProfile.FileFormat, actualParameters.conversionProfile.FileLocation);
 
@@ -566,7 +565,7 @@ namespace TelmeLin.UI
                         // including other WebExceptions, gets the generic download error message.
                         if (typeof(System.Net.WebException).IsInstanceOfType(ex))
                         {
-                            System.Net.WebException webex = (System.Net.WebException)(object)ex;
+                            System.Net.WebException webex = (System.Net.WebException)ex;
                             if (webex.Status == System.Net.WebExceptionStatus.Timeout)
                             {
                                 logger.TraceException("DownloadURL", ex);

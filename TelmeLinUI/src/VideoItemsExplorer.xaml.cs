@@ -266,8 +266,8 @@ namespace TelmeLin.UI
                             {
                                 btnDownload.IsEnabled = true;
                                 movieToDownload.SuccessfullyDownloaded = successful;
-                                Color cp = successful ? Color.FromRgb(0x6a, 0xcf, 0x36) : Colors.Red;
-                                StartDownloadAnimation(cp, btnDownload);
+                                Color glowColor = successful ? Color.FromRgb(0x6a, 0xcf, 0x36) : Colors.Red;
+                                StartDownloadAnimation(glowColor, btnDownload);
                             }
                         );
                     };
