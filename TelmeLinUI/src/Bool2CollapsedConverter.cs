@@ -44,7 +44,7 @@ namespace TelmeLin.UI
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             logger.Trace("ConvertBack");
-            return (((Visibility)value == Visibility.Visible) ? true : false);
+            return (Visibility)value == Visibility.Visible;
         }
 
         #endregion

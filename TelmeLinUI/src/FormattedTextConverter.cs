@@ -24,7 +24,7 @@ namespace TelmeLin.UI
             logger.Trace(string.Format("Convert value={0}", value != null ? value.ToString() : string.Empty));
             string result;
             // A parameter that is not a string is treated as no format.
-            string formatter = parameter == null ? null : (parameter as string);
+            string formatter = parameter as string;
             string text = value == null ? null : value.ToString();
                 
             // With no format the raw text passes through; a null value stays null.

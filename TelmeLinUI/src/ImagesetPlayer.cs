@@ -98,15 +98,15 @@ namespace TelmeLin.UI
         private void SetImage()
         {
             // A null set counts as zero frames.
-            int num = Imageset == null ? 0 : Imageset.Count;
-            if (num > 0 && (bitmaps == null || bitmaps.Length < num))
+            int frameCount = Imageset == null ? 0 : Imageset.Count;
+            if (frameCount > 0 && (bitmaps == null || bitmaps.Length < frameCount))
             {
-                bitmaps = new BitmapImage[num];
+                bitmaps = new BitmapImage[frameCount];
             }
 
             if (Play)
             {
-                if (num > currentFrameNumber)
+                if (frameCount > currentFrameNumber)
                 {
                     BitmapImage bi;
                     if (currentFrameNumber > bitmaps.Length || bitmaps[currentFrameNumber] == null)
@@ -131,7 +131,7 @@ namespace TelmeLin.UI
                     Source = bi;
                     // The counter wraps. With 3 frames it runs 0, 1, 2, 0, and so on.
                     currentFrameNumber += 1;
-                    if (currentFrameNumber >= num)
+                    if (currentFrameNumber >= frameCount)
                     {
                         currentFrameNumber = 0;
                     }

@@ -369,7 +369,7 @@ namespace TelmeLin.UI
                     
                     // Entries with no supported link are dropped silently.
                     if (!String.IsNullOrEmpty(itemURL)) {
-                        results.Add((FeedItemInfo)new FeedItemInfo()
+                        results.Add(new FeedItemInfo()
                             {
                                 Feed = feed,
                                 #region rss item element
@@ -381,7 +381,7 @@ namespace TelmeLin.UI
 
                                 PreferedConversionProfileIdentity = preferedProfileIdentity,
 
-                                DownloadImmediately = (downloadImmediately == false) ? false : download,
+                                DownloadImmediately = downloadImmediately && download,
 
                                 DefaultDownloadLocation = feed.DefaultLocation,
                                 Published = published,
@@ -425,7 +425,7 @@ namespace TelmeLin.UI
                         VideoDownloadHandler handler = url.GetHandlerByURL();
                         if (handler != null)
                         {
-                            results.Add((FeedItemInfo)new FeedItemInfo()
+                            results.Add(new FeedItemInfo()
                             {
                                 Feed = feed, 
                                 #region rss item element 
@@ -433,7 +433,7 @@ namespace TelmeLin.UI
                                 LinkUrl = url.Replace("http://youtube.com/?v=", "http://www.youtube.com/watch?v="),
                                 ThumnailUrl = itemDescription != null ? GetImgUrlSubstr(itemDescription.Value) : string.Empty,
                                 PreferedConversionProfileIdentity = preferedProfileIdentity, 
-                                DownloadImmediately = (downloadImmediately == false) ? false : download,
+                                DownloadImmediately = downloadImmediately && download,
                                 DefaultDownloadLocation = feed.DefaultLocation,
                                 Published = published,
 
@@ -611,7 +611,7 @@ namespace TelmeLin.UI
         private void MenuContextItemCopyURL_Click(object sender, RoutedEventArgs e)
         {
             logger.Trace("MenuContextItemCopyURL_Click");
-            if (itemsExplorer.SelectedItem != null && itemsExplorer.SelectedItem != null)
+            if (itemsExplorer.SelectedItem != null)
             {
                 Clipboard.SetText(itemsExplorer.SelectedItem.LinkUrl);
             }

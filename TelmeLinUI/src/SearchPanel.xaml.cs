@@ -312,7 +312,7 @@ namespace TelmeLin.UI
 						// Feeds count as available only if at least one entry is not null.
 						if (searchParams != null && infos != null && infos.Feeds !=null)
 						{
-							FeedsAvailable = infos.Feeds.Count(str => str != null) > 0;
+							FeedsAvailable = infos.Feeds.Count(feed => feed != null) > 0;
 							
 							SearchResultFeeds = infos.Feeds;
 
@@ -421,7 +421,7 @@ namespace TelmeLin.UI
 
 		private void MenuContextItemCopyURL_Click(object sender, RoutedEventArgs e)
 		{
-			if(this.itemsExplorer.SelectedItem !=null && this.itemsExplorer.SelectedItem!=null)
+			if(this.itemsExplorer.SelectedItem !=null)
 			{
 				Clipboard.SetText(this.itemsExplorer.SelectedItem.LinkUrl);
 			}
@@ -638,7 +638,7 @@ namespace TelmeLin.UI
 
 		public static readonly DependencyProperty AddFeedMessageTextProperty =
 			DependencyProperty.RegisterAttached("AddFeedMessageText", typeof(string), typeof(SearchPanel),
-			   new FrameworkPropertyMetadata((string)string.Empty, new PropertyChangedCallback(OnAddFeedMessageTextChanged)));
+			   new FrameworkPropertyMetadata(string.Empty, new PropertyChangedCallback(OnAddFeedMessageTextChanged)));
 
 		public static void SetAddFeedMessageText(UIElement element, string value)
 		{
