@@ -20,36 +20,9 @@ namespace TelmeLin.UI
     /// </summary>
     public partial class BackMessageViewer : Window, IBackMessageBrowser
     {
-        private EventHandler<MessageViewerCloseEventArgs> _windowClose;
         public delegate void DisplayBaloonTip(string message);
 
-        /// <summary>
-        /// Lock-free add and remove: the delegate is rebuilt from a snapshot and swapped in only if
-        /// no other thread changed the field in the meantime, retrying otherwise.
-        /// </summary>
-        public event EventHandler<MessageViewerCloseEventArgs> WindowClose
-        {
-            add
-            {
-                EventHandler<MessageViewerCloseEventArgs> handler;
-                EventHandler<MessageViewerCloseEventArgs> handler2;
-                do
-                {
-                    handler = _windowClose;
-                    handler2 = (EventHandler<MessageViewerCloseEventArgs>)Delegate.Combine(handler, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref this._windowClose, handler2, handler) != handler);
-            }
-            remove
-            {
-                EventHandler<MessageViewerCloseEventArgs> handler;
-                EventHandler<MessageViewerCloseEventArgs> handler2;
-                do
-                {
-                    handler = _windowClose;
-                    handler2 = (EventHandler<MessageViewerCloseEventArgs>)Delegate.Remove(handler, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref this._windowClose, handler2, handler) != handler);
-            }
-        }
+        public event EventHandler<MessageViewerCloseEventArgs> WindowClose;
 
         private const string SIZE_FULLSCREEN = "fullscreen";
         private readonly RoutedEventHandler _acceptButtonHandler;
@@ -392,9 +365,8 @@ namespace TelmeLin.UI
         {
             if (width > 0)
             {
-                var window = System.Windows.Forms.SystemInformation.VirtualScreen;
-                var screenHeight = window.Width;
-                this.Width = width < screenHeight ? width : screenHeight;
+                var screenWidth = System.Windows.Forms.SystemInformation.VirtualScreen.Width;
+                this.Width = width < screenWidth ? width : screenWidth;
             }
             if (height > 0)
             {
@@ -447,8 +419,8 @@ namespace TelmeLin.UI
         /// </summary>
         public void OnWindowClose()
         {
-            if (this._windowClose != null)
-                _windowClose(this, new MessageViewerCloseEventArgs { RunOnExit = this.RunOnExit });
+            if (this.WindowClose != null)
+                WindowClose(this, new MessageViewerCloseEventArgs { RunOnExit = this.RunOnExit });
             Close();
         }
     }

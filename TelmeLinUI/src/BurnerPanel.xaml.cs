@@ -143,7 +143,7 @@ namespace TelmeLin.UI
 
         /// <summary>
         /// Queries the recorder again on every read. The drive counts as ready if the media is
-        /// compatible, if less than 2129920 bytes are used, or if a is 0 and r is below 1.
+        /// compatible, if less than 2129920 bytes are used, or if there are no sessions and no tracks on it.
         /// </summary>
         private bool isDriveReady
         {
@@ -152,11 +152,11 @@ namespace TelmeLin.UI
                 long free, used;
                 bool isCompatible;
 
-                int a, r;
+                int sessions, tracks;
 
-                BurningManager.Instance.GetMediaCapacity(((BurningDevice)cbDevices.SelectedItem).UniqueRecorderId, out free, out used, out isCompatible, out a, out r);
+                BurningManager.Instance.GetMediaCapacity(((BurningDevice)cbDevices.SelectedItem).UniqueRecorderId, out free, out used, out isCompatible, out sessions, out tracks);
 
-                return isCompatible || (used < 2129920 || ((a == 0) && (r < 1)));
+                return isCompatible || (used < 2129920 || ((sessions == 0) && (tracks < 1)));
             }
         }
 
@@ -359,24 +359,24 @@ namespace TelmeLin.UI
 
                 long free;
                 long used;
-                int a = 0;
-                int r = 0;
+                int sessions = 0;
+                int tracks = 0;
                 bool isCompatible;
                 BurningDevice device = (BurningDevice)cbDevices.SelectedItem;
                 if (!string.IsNullOrEmpty(device.UniqueRecorderId))
                 {
-                    BurningManager.Instance.GetMediaCapacity(device.UniqueRecorderId, out free, out used, out isCompatible, out a, out r);
+                    BurningManager.Instance.GetMediaCapacity(device.UniqueRecorderId, out free, out used, out isCompatible, out sessions, out tracks);
                 }
                 else
                 {
                     //Create image file
-                    free = 4692251770;
+                    free = BurningManager.ImageCapacity;
                     used = 0;
                     isCompatible = false;
                 }
 
                 // A message that only informs; adding files and burning are not blocked here.
-                if ((used > 2129920 || a > 0 || r > 1) && isCompatible == false)
+                if ((used > 2129920 || sessions > 0 || tracks > 1) && isCompatible == false)
                 {
                     MessageBox.Show(LocExtension.GetString("IncompatibleDisk"), LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Information);
                 }

@@ -80,11 +80,11 @@ namespace TelmeLin.UI
             // the same instance and get change notifications. Directories must have been read once
             // first, because that is where subDirectories is created.
             subDirectories.Clear();
-            var newSunBunches = Info.RootDirectory.GetDirectories("*", SearchOption.TopDirectoryOnly)
+            var newDirectories = Info.RootDirectory.GetDirectories("*", SearchOption.TopDirectoryOnly)
                        .Where(di => ((di.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden) && ((di.Attributes & FileAttributes.System) != FileAttributes.System))
                        .Select(di => new DirectoryRecord { Info = di });
                        
-            foreach(var record in newSunBunches)
+            foreach(var record in newDirectories)
             {
                 subDirectories.Add(record);
 

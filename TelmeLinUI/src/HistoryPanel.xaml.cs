@@ -237,14 +237,14 @@ namespace TelmeLin.UI
             dialog.AddExtension = true;
             dialog.Filter = string.Format(LocExtension.GetString("VideoFilesFilter"), ConversionProfile.FileFormat);
 
-            string pattern = ConversionProfile.FileLocation;
+            string folder = ConversionProfile.FileLocation;
 
             bool pathExists;
             try
             {
                 // Directory.Exists is guarded because a malformed location in the profile must not
                 // stop the dialog; it then falls back to the default directory.
-                pathExists = !string.IsNullOrEmpty(pattern) && Directory.Exists(pattern);
+                pathExists = !string.IsNullOrEmpty(folder) && Directory.Exists(folder);
             }
             catch
             {
@@ -253,7 +253,7 @@ namespace TelmeLin.UI
 
             if (pathExists)
             {
-                dialog.InitialDirectory = pattern;
+                dialog.InitialDirectory = folder;
             }
             else if (!string.IsNullOrEmpty(ApplicationSettings.Instance.DefaultDirectory))
             {

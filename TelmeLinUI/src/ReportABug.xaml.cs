@@ -13,11 +13,7 @@ namespace TelmeLin.UI
 {
 	public partial class ReportABug : Window
 	{
-		private static Logger logger;
-		static ReportABug()
-		{
-			ReportABug.logger = NLog.LogManager.GetCurrentClassLogger();
-		}
+		private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
 		public ReportABug()
 		{
@@ -69,11 +65,8 @@ namespace TelmeLin.UI
 			// SelectionBoxItem holds the shown item, and "as string" gives null when that item is
 			// not a plain string, so TypeOfProblem may be null.
 			bugReport.TypeOfProblem = (this.cboTypeOfProblem.SelectionBoxItem as string);
-			var isChecked = chkActivityLog.IsChecked;
-			// GetValueOrDefault already yields false for a null (indeterminate) state, so the
-			// HasValue test adds nothing; the log is attached only when the box is definitely
-			// checked.
-			if (isChecked.GetValueOrDefault() && isChecked.HasValue)
+			// The log is attached only when the box is definitely checked.
+			if (chkActivityLog.IsChecked == true)
 			{
 				this.FillActivityLog(bugReport);
 			}
@@ -95,9 +88,9 @@ namespace TelmeLin.UI
 					Occured = DateTime.Now
 				});
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				MessageBox.Show(string.Format(WPFLocalization.LocExtension.GetString("BugReportSendError"), ex2.Message), WPFLocalization.LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Hand);
+				MessageBox.Show(string.Format(WPFLocalization.LocExtension.GetString("BugReportSendError"), ex.Message), WPFLocalization.LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Hand);
 			}
 			// The dialog closes whether sending succeeded or failed; only a validation failure
 			// keeps it open.
@@ -110,25 +103,25 @@ namespace TelmeLin.UI
 			// with a partial or missing ActivityLog.
 			try
 			{
-				VD.Core.ErrorManagement.LogManager instance = VD.Core.ErrorManagement.LogManager.Instance;
-				int num;
-				int num2;
+				VD.Core.ErrorManagement.LogManager logManager = VD.Core.ErrorManagement.LogManager.Instance;
+				int firstIndex;
+				int endIndex;
 				// Attaches at most the last 50 entries. With 120 entries the range is 70 to 119;
 				// with 30 it is 0 to 29; with none the list is created but left empty.
-				if (instance.Count > 50)
+				if (logManager.Count > 50)
 				{
-					num = instance.Count - 50;
-					num2 = instance.Count;
+					firstIndex = logManager.Count - 50;
+					endIndex = logManager.Count;
 				}
 				else
 				{
-					num = 0;
-					num2 = instance.Count;
+					firstIndex = 0;
+					endIndex = logManager.Count;
 				}
 				report.ActivityLog = new SerializableList<string>();
-				for (int i = num; i < num2; i++)
+				for (int i = firstIndex; i < endIndex; i++)
 				{
-					report.ActivityLog.Add(instance[i].ToString());
+					report.ActivityLog.Add(logManager[i].ToString());
 				}
 			}
 			catch

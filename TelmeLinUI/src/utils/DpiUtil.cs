@@ -20,9 +20,9 @@ namespace TelmeLin.UI.utils
             if (presentationSource != null &&
                 presentationSource.CompositionTarget != null)
             {
-                Matrix transformFromDevice = presentationSource.CompositionTarget.TransformToDevice;
-                _thisDpiWidthFactor = transformFromDevice.M11;
-                _thisDpiHeightFactor = transformFromDevice.M22;
+                Matrix transformToDevice = presentationSource.CompositionTarget.TransformToDevice;
+                _thisDpiWidthFactor = transformToDevice.M11;
+                _thisDpiHeightFactor = transformToDevice.M22;
             }
         }
 
