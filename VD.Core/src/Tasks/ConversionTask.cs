@@ -4,7 +4,7 @@ namespace VD.Core.Tasks
 {
     /// <summary>
     /// Converts OriginalFile with OutputProfile into SpecifiedTargetFile (or, when that is
-    /// null, a name the conversion chooses). Its Run is written by the conversion issue.
+    /// null, a name the conversion chooses). Its Run is in ConversionTask.Work.cs.
     /// </summary>
     public partial class ConversionTask : Task
     {

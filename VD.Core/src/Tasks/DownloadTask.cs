@@ -109,7 +109,7 @@ namespace VD.Core.Tasks
 
         /// <summary>
         /// The conversion step: when OutputProfile is set, converts downloadedFile and sets
-        /// resultFile to the output (the conversion issue writes it). Left unset, the downloaded
+        /// resultFile to the output (in ConversionTask.Work.cs). Left unset, the downloaded
         /// file itself becomes the result.
         /// </summary>
         partial void ConvertDownloadedFile(string downloadedFile, ref string resultFile);

@@ -7,8 +7,8 @@ namespace VD.Core.Tasks
 {
     /// <summary>
     /// Downloads the videos of several pages into TargetFolder and joins them into one file,
-    /// SpecifiedTargetFile, with OutputProfile. Its Run is written by the conversion issue: it
-    /// calls Callback once per processed part and stops when the callback returns true.
+    /// SpecifiedTargetFile, with OutputProfile. Its Run (MergeTask.Work.cs) calls Callback
+    /// once per processed part and stops when the callback returns true.
     /// </summary>
     public partial class MergeTask : Task
     {

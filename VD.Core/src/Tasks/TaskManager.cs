@@ -288,13 +288,13 @@ namespace VD.Core.Tasks
             Wake();
         }
 
-        /// <summary>The tasks in priority order.</summary>
         /// <summary>Whether a queued task or a .part file has the name.</summary>
         private bool IsTakenByTask(string name)
         {
             return File.Exists(name + ".part") || Snapshot().Any(t => string.Equals(t.SpecifiedTargetFile, name, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>The tasks in priority order.</summary>
         private Task[] Snapshot()
         {
             lock (sync)
