@@ -70,12 +70,12 @@ namespace DVD.Tests
         {
             long free, used;
             bool isCompatible;
-            int a, r;
+            int sessions, tracks;
 
-            BurningManager.Instance.GetMediaCapacity("REC1", out free, out used, out isCompatible, out a, out r);
-            Assert.Equal(new object[] { 0L, 4700000000L, false, 1, 2 }, new object[] { free, used, isCompatible, a, r });
+            BurningManager.Instance.GetMediaCapacity("REC1", out free, out used, out isCompatible, out sessions, out tracks);
+            Assert.Equal(new object[] { 0L, 4700000000L, false, 1, 2 }, new object[] { free, used, isCompatible, sessions, tracks });
 
-            BurningManager.Instance.GetMediaCapacity(string.Empty, out free, out used, out isCompatible, out a, out r);
+            BurningManager.Instance.GetMediaCapacity(string.Empty, out free, out used, out isCompatible, out sessions, out tracks);
             Assert.Equal(BurningManager.ImageCapacity, free + used);
             Assert.True(isCompatible);
         }
@@ -117,8 +117,8 @@ namespace DVD.Tests
             Assert.Equal(2, TitleSeconds(ReadIfo(disc)).Length);
             long free, used;
             bool isCompatible;
-            int a, r;
-            BurningManager.Instance.GetMediaCapacity("REC0", out free, out used, out isCompatible, out a, out r);
+            int sessions, tracks;
+            BurningManager.Instance.GetMediaCapacity("REC0", out free, out used, out isCompatible, out sessions, out tracks);
             Assert.Equal(new FileInfo(disc).Length, used);
             Assert.False(isCompatible);
         }

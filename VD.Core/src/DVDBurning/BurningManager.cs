@@ -68,15 +68,15 @@ namespace VD.Core.DVDBurning
 
         /// <summary>
         /// Reads the media in a recorder: free and used bytes, whether a DVD-Video disc can be written on it, and
-        /// the sessions (a) and tracks (r) already on it. An empty id is the image pseudo-device.
+        /// the sessions and tracks already on it. An empty id is the image pseudo-device.
         /// </summary>
-        public void GetMediaCapacity(string uniqueRecorderId, out long free, out long used, out bool isCompatible, out int a, out int r)
+        public void GetMediaCapacity(string uniqueRecorderId, out long free, out long used, out bool isCompatible, out int sessions, out int tracks)
         {
             free = ImageCapacity;
             used = 0;
             isCompatible = true;
-            a = 0;
-            r = 0;
+            sessions = 0;
+            tracks = 0;
             if (string.IsNullOrEmpty(uniqueRecorderId))
             {
                 return;
@@ -91,8 +91,8 @@ namespace VD.Core.DVDBurning
             free = long.Parse(fields[0], CultureInfo.InvariantCulture);
             used = long.Parse(fields[1], CultureInfo.InvariantCulture);
             isCompatible = bool.Parse(fields[2]);
-            a = int.Parse(fields[3], CultureInfo.InvariantCulture);
-            r = int.Parse(fields[4], CultureInfo.InvariantCulture);
+            sessions = int.Parse(fields[3], CultureInfo.InvariantCulture);
+            tracks = int.Parse(fields[4], CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -107,8 +107,8 @@ namespace VD.Core.Tasks
             bool conversionWindow = IsInWindow(now, s.ConversionOnWeekdays, s.ScheduledWeekdaysConversionFrom, s.ScheduledWeekdaysConversionTo,
                 s.ConversionOnWeekends, s.ScheduledWeekendsConversionFrom, s.ScheduledWeekendsConversionTo,
                 s.ConversionWhenPCIdle, s.ConversionWhenPCIdleDelay, s.ConversionWhenACPluggedIn);
-            // SchedulerTypes 1 is "start/stop": running scheduled tasks stop when the window closes.
-            bool startStop = (int)s.SchedulerType == 1;
+            // Start/stop: running scheduled tasks stop when the window closes.
+            bool startStop = s.SchedulerType == SchedulerTypes.StartStop;
             int maxDownloads = s.MaxConcurentDownloads > 0 ? s.MaxConcurentDownloads : int.MaxValue;
             int maxConversions = Math.Max(1, s.MaxConcurentConversions);
 

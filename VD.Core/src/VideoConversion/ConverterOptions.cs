@@ -17,7 +17,7 @@ namespace VD.Core.VideoConversion
     {
         private static readonly Regex sizeRegex = new Regex(@"^\s*(\d+)\s*[xX]\s*(\d+)\s*$");
         private static readonly Regex cropRegex = new Regex(@"^\d+:\d+:\d+:\d+$");
-        private const string OriginalSize = "Original";
+        protected const string OriginalSize = "Original";
 
         private readonly VideoConversionProfile.TargetDevices targetDevice;
         private readonly ComboBox cbFormat, cbVideoCodec, cbAudioCodec, cbSize, cbSampleRate, cbPreset, cbStreamType, cbLogoPosition, cbTextPosition;

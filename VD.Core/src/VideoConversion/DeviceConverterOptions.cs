@@ -9,7 +9,7 @@ namespace VD.Core.VideoConversion
         public ConverterOptionsPC()
             : base(VideoConversionProfile.TargetDevices.PC, true, new[] { "wmv", "mp4", "avi", "mkv", "webm", "flv" },
                    new[] { "wmv2", "libx264", "mpeg4", "libvpx", "flv" }, new[] { "wmav2", "aac", "libmp3lame", "libvorbis" },
-                   new[] { "Original", "640x480", "1280x720", "1920x1080" })
+                   new[] { OriginalSize, "640x480", "1280x720", "1920x1080" })
         {
         }
     }
