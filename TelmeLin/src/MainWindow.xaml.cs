@@ -98,7 +98,7 @@ namespace TelmeLin
             {
                 var manager = ConversionProfileManager.Instance;
                 return manager.FavoritesProfiles.FirstOrDefault()
-                    ?? manager.SimpleProfiles.Concat(manager.AdvancedProfiles).FirstOrDefault(p => p.Identity == "VideoFHD");
+                    ?? manager.SimpleProfiles.Concat(manager.AdvancedProfiles).FirstOrDefault(p => p.Identity == FeedsManager.DefaultConversionProfileIdentity);
             }
         }
 
